@@ -1,0 +1,52 @@
+using System;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace DigitalniZapisnik.App.Services
+{
+    public sealed class ApiClientService
+    {
+        private const string SecretKey = "YOUR_SECRET_KEY";
+        public HttpClient Client { get; }
+
+        public ApiClientService()
+        {
+            // ✅ Api bazni URL je fiksiran (sada)
+            string apiBaseUrl = "https://api.example".Trim();
+
+            if (string.IsNullOrWhiteSpace(apiBaseUrl))
+                throw new InvalidOperationException("ApiBaseUrl nije podešen.");
+
+            Client = new HttpClient
+            {
+                BaseAddress = new Uri(apiBaseUrl.TrimEnd('/') + "/"),
+                Timeout = TimeSpan.FromSeconds(15)
+            };
+
+            Client.DefaultRequestHeaders.TryAddWithoutValidation("X-Secret-Key", SecretKey);
+        }
+
+        public HttpRequestMessage CreateRequest(HttpMethod method, string relativeUrl, object? body = null)
+        {
+            var req = new HttpRequestMessage(method, relativeUrl);
+            if (body != null)
+            {
+                var json = JsonSerializer.Serialize(body);
+                req.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            }
+            return req;
+        }
+
+        // ✅ Timeout po pozivu
+        public async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, int timeoutSeconds, CancellationToken externalCt = default)
+        {
+            using var cts = CancellationTokenSource.CreateLinkedTokenSource(externalCt);
+            cts.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
+            return await Client.SendAsync(request, cts.Token);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace DigitalniZapisnik.App.Services
+{
+    public enum SyncState
+    {
+        UpToDate,
+        Syncing,
+        Offline,
+        Error
+    }
+}

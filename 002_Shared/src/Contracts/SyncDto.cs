@@ -1,0 +1,7 @@
+namespace Shared.Contracts;
+
+public sealed class SyncDto
+{
+    public int UtakmicaId { get; set; }
+    public List<DogadjajDto> DogadjajiDto { get; set; } = new();
+}
