@@ -123,7 +123,7 @@ namespace Common
                 KeyId: (snap.KeyId ?? "").Trim(),
                 MatchToken: (snap.MatchToken ?? "").Trim(),
                 IssuedAtUtc: issuedUtc,
-                RemotePrimaryId: u.Id,
+                MatchId: u.Id,
                 Sezona: (u.Sezona ?? "").Trim(),
                 Kategorija: (u.Kategorija ?? "").Trim(),
                 TipTakmicenja: (u.TipTakmicenja ?? "").Trim(),
@@ -131,9 +131,9 @@ namespace Common
                 Kolo: (u.Kolo),
                 Datum: u.Datum,
                 Mesto: (u.Mesto ?? "").Trim(),
-                DomacinKlub: domacin,
-                GostKlub: gost,
-                Sluzbena: officials
+                Domacin: domacin,
+                Gost: gost,
+                SluzbenaLica: officials
             );
         }
 

@@ -36,12 +36,12 @@ namespace Common
             var payload = JsonSerializer.Deserialize<PublicKeyResponse>(json, opts)
                           ?? throw new Exception("Invalid public-key response");
 
-            return (payload.KeyId ?? "", payload.PublicKeyPem ?? "");
+            return (payload.KeyId ?? "", payload.PublicPem ?? "");
         }
 
         private sealed class PublicKeyResponse
         {
-            public string PublicKeyPem { get; set; } = "";
+            public string PublicPem { get; set; } = "";
             public string KeyId { get; set; } = "";
             public DateTime FetchedAtUtc { get; set; }
         }

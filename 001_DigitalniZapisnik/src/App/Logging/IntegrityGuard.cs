@@ -228,19 +228,18 @@ namespace App.Logging
 
         private static CanonicalMatchPayload SortOfficials(CanonicalMatchPayload payload)
         {
-            // with {} gives a shallow copy; assigning a new list leaves the caller's payload and
-            // its list unchanged.
-            CanonicalMatchPayload sorted = payload with {};
+            // with { } gives a shallow copy holding a new list, so the caller's payload and its
+            // list stay unchanged.
             // Null club ids sort last via int.MaxValue: two officials with FunkcijaId "A" and club
             // ids null and 5 come out as 5, then null. Funkcija is a final tie-breaker that
             // BuildPayload's ordering lacks.
-            sorted.SluzbenaLica = payload.SluzbenaLica
+            CanonicalMatchPayload sorted = payload with { SluzbenaLica = payload.SluzbenaLica
                 .OrderBy(official => official.FunkcijaId, StringComparer.Ordinal)
                 .ThenBy(official => official.UtakmicaKlubId ?? int.MaxValue)
                 .ThenBy(official => official.Prezime, StringComparer.Ordinal)
                 .ThenBy(official => official.Ime, StringComparer.Ordinal)
                 .ThenBy(official => official.Funkcija, StringComparer.Ordinal)
-                .ToList();
+                .ToList() };
             return sorted;
         }
 

@@ -32,13 +32,13 @@ namespace App.Logging
 
                 if (utakmica == null)
                 {
-                    MessageDialog.A("Lokalna utakmica nije pronađena.", Naslov, MessageBoxButton.OK);
+                    MessageDialog.Show("Lokalna utakmica nije pronađena.", Naslov, MessageBoxButton.OK);
                     return false;
                 }
 
                 if (!utakmica.IsFinished)
                 {
-                    MessageDialog.A(
+                    MessageDialog.Show(
                         "Izvoz je dostupan tek posle završetka utakmice.",
                         Naslov,
                         MessageBoxButton.OK);
@@ -48,7 +48,7 @@ namespace App.Logging
 
                 if (string.IsNullOrWhiteSpace(utakmica.CodeUtakmice))
                 {
-                    MessageDialog.A(
+                    MessageDialog.Show(
                         "Utakmica je uvezena starijom verzijom programa i nema " +
                             "sačuvan kod utakmice.\n\nIzvoz nije moguć. Podaci se šalju " +
                             "sinhronizacijom kad internet proradi.",
@@ -67,7 +67,7 @@ namespace App.Logging
 
                 if (!System.IO.File.Exists(pdfPutanja))
                 {
-                    MessageDialog.A(
+                    MessageDialog.Show(
                         "PDF zapisnik ne postoji na disku:\n" + pdfPutanja +
                             "\n\nIzvoz nije moguć.",
                         Naslov,
@@ -80,7 +80,7 @@ namespace App.Logging
 
                 if (apiKljuc.Length == 0)
                 {
-                    MessageDialog.A(
+                    MessageDialog.Show(
                         "ApiSecretKey nije podešen. Izvoz nije moguć.",
                         Naslov,
                         MessageBoxButton.OK);
@@ -148,7 +148,7 @@ namespace App.Logging
                 if (!rezultat.Uspeh ||
                     rezultat.Sadrzaj.Sync.DogadjajiDto.Count != dogadjaji.Count)
                 {
-                    MessageDialog.A(
+                    MessageDialog.Show(
                         "Provera izvezenog fajla nije uspela (" +
                             (rezultat.Greska ?? "broj događaja") +
                             ").\n\nIzvoz nije zabeležen.",
@@ -168,7 +168,7 @@ namespace App.Logging
 
                 FileLogger.Write($"Utakmica {matchId} izvezena ({dogadjaji.Count} događaja).");
 
-                MessageDialog.A(
+                MessageDialog.Show(
                     "Utakmica je izvezena u fajl:\n" + dialog.FileName +
                         "\n\nDogađaja: " + dogadjaji.Count +
                         "\n\nFajl predajte administratoru za uvoz na webu.",
@@ -179,7 +179,7 @@ namespace App.Logging
             }
             catch (Exception ex)
             {
-                MessageDialog.A(
+                MessageDialog.Show(
                     "Izvoz utakmice nije uspeo.\n\nDetalj: " + ex.Message,
                     Naslov,
                     MessageBoxButton.OK);

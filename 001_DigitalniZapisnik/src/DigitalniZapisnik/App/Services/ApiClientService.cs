@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Shared.Contracts;
 
 namespace DigitalniZapisnik.App.Services
 {
@@ -47,6 +48,24 @@ namespace DigitalniZapisnik.App.Services
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(externalCt);
             cts.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
             return await Client.SendAsync(request, cts.Token);
+        }
+
+        // Utakmica po kodu: 404 znači da za kod nema podataka (null); ostale greške nose status i odgovor servera.
+        public async Task<UtakmicaDto?> GetUtakmicaAsync(string code)
+        {
+            using var request = CreateRequest(HttpMethod.Get, $"api/utakmica/{Uri.EscapeDataString(code)}");
+            using var response = await SendAsync(request, 15);
+
+            if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+                return null;
+
+            if (!response.IsSuccessStatusCode)
+            {
+                var greska = await response.Content.ReadAsStringAsync();
+                throw new Exception($"Greška sa servera ({(int)response.StatusCode}): {greska}");
+            }
+
+            return await response.Content.ReadFromJsonAsync<UtakmicaDto>();
         }
     }
 }

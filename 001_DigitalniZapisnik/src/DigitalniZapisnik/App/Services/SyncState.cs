@@ -11,3 +11,11 @@ namespace DigitalniZapisnik.App.Services
         Error
     }
 }
+
+namespace DigitalniZapisnik.App.Services
+{
+    /// <summary>
+    /// Stanje jednog prolaza sinhronizacije: PendingCount je broj neposlatih događaja (-1 kada brojanje nije uspelo).
+    /// </summary>
+    public sealed record SyncProgress(SyncState State, int PendingCount, string? Message);
+}

@@ -5,7 +5,7 @@
  * score. RefreshStatistika and the card rebuild for officials recompute per-person tallies when
  * called. Cancelling or swapping an event writes to the local SQLite database, starts the
  * background sync and then awaits RequestReloadDogadjaji so its subscribers can reload the events.
- * Sync status arrives as SyncStatus values and is turned into display strings on the UI thread.
+ * Sync status arrives as SyncProgress values and is turned into display strings on the UI thread.
  */
 using App.Logging;
 using DigitalniZapisnik.App.Data;
@@ -551,7 +551,7 @@ namespace DigitalniZapisnik.App.ViewModels
             }
         }
 
-        private static string FormatirajVreme(int sekundi)
+        internal static string FormatirajVreme(int sekundi)
         {
             if (sekundi < 0) sekundi = 0;
             int min = sekundi / 60;
@@ -660,7 +660,7 @@ namespace DigitalniZapisnik.App.ViewModels
         {
             if (_sync != null)
             {
-                _sync.StateChanged -= OnSyncStatusChanged;
+                _sync.SyncStatusChanged -= OnSyncStatusChanged;
                 _sync.Stop();
                 _sync = null;
             }
@@ -671,7 +671,7 @@ namespace DigitalniZapisnik.App.ViewModels
                 utakmicaId: utakmicaId
             );
 
-            _sync.StateChanged += OnSyncStatusChanged;
+            _sync.SyncStatusChanged += OnSyncStatusChanged;
         }
 
 
@@ -688,7 +688,7 @@ namespace DigitalniZapisnik.App.ViewModels
         {
             if (_sync == null)
             {
-                ApplySyncStatus(new SyncStatus(SyncState.Error, 0, "Nije inicijalizovan"));
+                ApplySyncStatus(new SyncProgress(SyncState.Error, 0, "Nije inicijalizovan"));
                 return;
             }
 
@@ -702,19 +702,19 @@ namespace DigitalniZapisnik.App.ViewModels
         {
             if (_sync == null)
             {
-                ApplySyncStatus(new SyncStatus(SyncState.Error, 0, "Nije inicijalizovan"));
+                ApplySyncStatus(new SyncProgress(SyncState.Error, 0, "Nije inicijalizovan"));
                 return;
             }
 
             _sync.Restart();
         }
 
-        private void OnSyncStatusChanged(SyncStatus s)
+        private void OnSyncStatusChanged(SyncProgress s)
         {
             ApplySyncStatus(s);
         }
 
-        private void ApplySyncStatus(SyncStatus s)
+        private void ApplySyncStatus(SyncProgress s)
         {
             // BeginInvoke queues the update onto the UI dispatcher, so the bound properties change
             // on the UI thread whichever thread raised the status.

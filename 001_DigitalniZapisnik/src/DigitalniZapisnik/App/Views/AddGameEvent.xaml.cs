@@ -124,8 +124,8 @@ namespace DigitalniZapisnik.App.Views
             }
 
             var vreme = PeriodTime.GetValues();
-            int period = vreme.period;
-            int trenutnoVreme = vreme.trenutnoVreme;
+            int period = vreme.Period;
+            int trenutnoVreme = vreme.Seconds;
 
             // Team is 1 for the home side and 2 for the guest, and ActorId is the player's
             // match-roster id rather than the cap number. The event starts unsynced and

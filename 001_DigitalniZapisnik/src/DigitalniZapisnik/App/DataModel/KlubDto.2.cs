@@ -1,8 +1,0 @@
-namespace DigitalniZapisnik.App.DataModel
-{
-    public class KlubDto
-    {
-        public int Id { get; set; }
-        public string Naziv { get; set; } = string.Empty;
-    }
-}
