@@ -40,7 +40,7 @@ public static class Server
 
         var utakmice = JsonSerializer.Deserialize<Dictionary<string, UtakmicaDto>>(
             File.ReadAllText(Path.Combine(AppContext.BaseDirectory, config["DataFile"]!)),
-            JsonSerializerOptions.Web)!;
+            new JsonSerializerOptions(JsonSerializerOptions.Web) { ReadCommentHandling = JsonCommentHandling.Skip })!;
 
         var kljuc = ECDsa.Create();
         kljuc.ImportFromPem(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, config["PrivateKeyFile"]!)));

@@ -38,7 +38,7 @@ public class ServerTests : SaBazom
         Assert.Equal(EmbeddedPublicKey.ComputeKeyFingerprint(), dto.KeyId);
         Assert.True(JsonSignatureVerifier.VerifyCanonicalJson(EmbeddedPublicKey.ReadPem(), CanonicalJson.Serialize(CanonicalBuilder.From(dto)), dto.Signature, out var greska), greska);
 
-        var snapshot = await UveziAsync(dto, "ABC123");
+        await UveziAsync(dto, "ABC123");
         using (var db = new LocalDbContext())
             Assert.True(IntegrityGuard.VerifySnapshot(db, db.MatchSnapshot.Single()));
 
