@@ -80,6 +80,13 @@ public abstract class SaBazom : IDisposable
         return snapshot;
     }
 
+    /// <summary>Prepares the database as at start-up and imports match ABC123 from a stand-in started for it.</summary>
+    protected static async Task UveziSaServeraAsync()
+    {
+        await using var server = await ServerFederacije.PokreniAsync();
+        await UveziSaServeraAsync(server);
+    }
+
     /// <summary>Prepares the database as at start-up and imports match ABC123 from the stand-in.</summary>
     protected static async Task UveziSaServeraAsync(ServerFederacije server)
     {

@@ -119,8 +119,7 @@ public class ServerTests : SaBazom
     [Fact]
     public async Task Sync_ServerNeOdgovara_DajeOfflineSaBrojemNeposlatih()
     {
-        await using (var server = await ServerFederacije.PokreniAsync())
-            await UveziSaServeraAsync(server);
+        await UveziSaServeraAsync();
         await UpisiAsync(1, 1, 1103, "G", 1, 400);
         await UpisiAsync(1, 1, 1104, "G", 2, 100);
 

@@ -9,8 +9,7 @@ public class UcitavanjeTests : SaBazom
     [Fact]
     public async Task UvezenaUtakmica_SeUcitavaUModelePrikaza()
     {
-        await using (var server = await ServerFederacije.PokreniAsync())
-            await UveziSaServeraAsync(server);
+        await UveziSaServeraAsync();
         await UpisiAsync(1, 1, 1103, "G", 1, 425);
         await UpisiAsync(1, 1, 1103, "I", 2, 200);
         await UpisiAsync(2, 2, 922, "ZK", 2, 60);

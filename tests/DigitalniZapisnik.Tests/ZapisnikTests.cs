@@ -7,18 +7,11 @@ namespace DigitalniZapisnik.Tests;
 
 public class ZapisnikTests : SaBazom
 {
-    private async Task<UcitanaUtakmica> UtakmicaAsync()
-    {
-        await using (var server = await ServerFederacije.PokreniAsync())
-            await UveziSaServeraAsync(server);
-        return await UcitanaUtakmica.UcitajAsync(s => s);
-    }
-
     [Fact]
     public async Task Zapisnik_GoloviPoPeriodima_DnevnikSaRezultatom_EkipePoKapicama()
     {
         var kraj = new DateTime(2027, 1, 16, 19, 40, 0);
-        await UtakmicaAsync();
+        await UveziSaServeraAsync();
         using (var db = new LocalDbContext())
             await db.Utakmice.ExecuteUpdateAsync(s => s.SetProperty(u => u.KrajUtakmice, kraj));
         await UpisiAsync(1, 1, 1103, "G", 1, 400);
@@ -57,7 +50,7 @@ public class ZapisnikTests : SaBazom
     [Fact]
     public async Task DnevnikKojiNeStajeNaStranu_NastavljaSeNaSledecoj()
     {
-        await UtakmicaAsync();
+        await UveziSaServeraAsync();
         int ukupno = ZapisnikPrintContext.RedovaPoStrani + 3;
         for (int i = 0; i < ukupno; i++)
             await UpisiAsync(1, 1, 1103, "G", 1 + i / 10, 480 - i % 10);

@@ -1,5 +1,5 @@
 /*
- * A small borderless window that shows a text while a long step runs. Show opens it at once and
+ * A small tool window that shows a text while a long step runs. Show opens it at once and
  * returns the handle; disposing the handle closes the window.
  */
 using System.Windows;

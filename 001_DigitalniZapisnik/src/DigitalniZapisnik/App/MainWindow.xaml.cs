@@ -72,8 +72,6 @@ namespace DigitalniZapisnik.App
                 _vm.DogadjajiView.Refresh();
                 _vm.RekalkulisiRezultateZaListu();
 
-                foreach (var igrac in _vm.Domaci.Concat(_vm.Gosti))
-                    igrac.GetAllDogadjaji = () => _vm.Dogadjaji;
                 PostaviBojeKapica();
 
                 _vm.RefreshStatistika();

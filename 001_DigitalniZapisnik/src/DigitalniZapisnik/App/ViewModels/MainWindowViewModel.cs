@@ -559,17 +559,19 @@ namespace DigitalniZapisnik.App.ViewModels
             return $"{min:00}:{sec:00}";
         }
 
+        private void RekalkulisiRezultate() => RekalkulisiRezultate(Dogadjaji);
+
         /// <summary>
         /// Writes the score after each goal into that goal's TrenutniRezultat. Team 1 is the left
-        /// number and team 2 the right.
+        /// number and team 2 the right. The printed scoresheet reads the same scores.
         /// </summary>
-        private void RekalkulisiRezultate()
+        internal static void RekalkulisiRezultate(IEnumerable<DogadjajViewModel> dogadjaji)
         {
             int a = 0, b = 0;
 
             // Events are ordered by period ascending, then by VremeSekundi descending, and
             // CreatedAt breaks ties. This order alone decides the score shown on each goal.
-            var all = Dogadjaji
+            var all = dogadjaji
                 .OrderBy(d => d.Period)
                 .ThenByDescending(d => d.VremeSekundi)
                 .ThenBy(d => d.CreatedAt)

@@ -37,6 +37,7 @@ namespace DigitalniZapisnik.App.ViewModels
 
         public static async Task<UcitanaUtakmica> UcitajAsync(Func<string, string> prikaz)
         {
+            UcitanaUtakmica u;
             List<UtakmicaIgrac> igraci;
             List<UtakmicaSluzbenoLice> lica;
             Dictionary<string, string> tipovi;
@@ -47,17 +48,18 @@ namespace DigitalniZapisnik.App.ViewModels
                 if (model == null)
                     return new UcitanaUtakmica(new Utakmica(), prikaz);
 
+                u = new UcitanaUtakmica(model, prikaz);
                 igraci = await db.UtakmicaIgraci.AsNoTracking().OrderBy(i => i.Broj).ToListAsync();
                 lica = await db.UtakmicaSluzbenaLica.AsNoTracking()
                     .Where(s => s.UtakmicaId == model.Id)
                     .OrderBy(s => s.Id)
                     .ToListAsync();
                 tipovi = await db.Set<TipDogadjaja>().AsNoTracking().ToDictionaryAsync(t => t.Id, t => t.Naziv);
-
-                var u = new UcitanaUtakmica(model, prikaz);
-                await u.PopuniAsync(igraci, lica, tipovi);
-                return u;
             }
+
+            // Događaji dolaze iz DogadjajRepository, koji otvara svoj kontekst.
+            await u.PopuniAsync(igraci, lica, tipovi);
+            return u;
         }
 
         private async Task PopuniAsync(List<UtakmicaIgrac> igraci, List<UtakmicaSluzbenoLice> lica, Dictionary<string, string> tipovi)

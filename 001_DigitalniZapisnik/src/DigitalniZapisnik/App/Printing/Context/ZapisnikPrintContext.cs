@@ -117,34 +117,22 @@ namespace DigitalniZapisnik.App.Printing.Context
         }
 
         /// <summary>
-        /// Redosled je redosled prikaza (DogadjajiComparer); rezultat se upisuje posle svakog gola, domaćin levo.
+        /// Redosled je redosled prikaza (DogadjajiComparer); rezultat posle svakog gola računa glavni model prikaza.
         /// </summary>
         private static List<ZapisnikDogadjajRed> Dnevnik(List<DogadjajViewModel> aktivni, bool domaciBela, Func<string, string> prikaz)
         {
-            int a = 0, b = 0;
-            var redovi = new List<ZapisnikDogadjajRed>();
-            var comparer = new ViewModels.Game.DogadjajiComparer();
+            MainWindowViewModel.RekalkulisiRezultate(aktivni);
 
-            foreach (var d in aktivni.Order(Comparer<DogadjajViewModel>.Create((x, y) => comparer.Compare(x, y))))
-            {
-                string rezultat = "";
-                if (d.TipDogadjajaId == "G")
-                {
-                    if (d.Team == 1) a++;
-                    else if (d.Team == 2) b++;
-                    rezultat = $"{a}:{b}";
-                }
-
-                redovi.Add(new ZapisnikDogadjajRed(
+            return aktivni
+                .Order(Comparer<DogadjajViewModel>.Create(new ViewModels.Game.DogadjajiComparer().Compare))
+                .Select(d => new ZapisnikDogadjajRed(
                     d.Period == 5 ? prikaz("P") : d.Period.ToString(),
                     d.VremeTekst,
                     d.IgracBrojTekst,
                     d.IsDomaci == domaciBela,
                     prikaz(d.TipDogadjajaStampa),
-                    rezultat));
-            }
-
-            return redovi;
+                    d.TrenutniRezultat ?? ""))
+                .ToList();
         }
     }
 }
