@@ -1,4 +1,6 @@
 using DigitalniZapisnik.App.Data;
+using DigitalniZapisnik.App.Model;
+using DigitalniZapisnik.App.Printing.Context;
 using DigitalniZapisnik.App.ViewModels;
 using Shared.Helper;
 
@@ -37,6 +39,27 @@ public class UcitavanjeTests : SaBazom
         u.PrenesiU(utakmica);
         Assert.Equal((5101, 7, "ВК Сава", "ВК Дунав", "Београд", new DateTime(2027, 1, 16, 18, 0, 0)),
             (utakmica.Id, utakmica.Kolo, utakmica.KlubDomaci, utakmica.KlubGosti, utakmica.Mesto, utakmica.Datum!.Value));
+    }
+
+    [Fact]
+    public async Task PonistenDogadjaj_SeUcitava_AliNeUlaziURezultatNiZapisnik()
+    {
+        await UveziSaServeraAsync();
+        await UpisiAsync(1, 1, 1103, "G", 1, 400);
+        await UpisiAsync(2, 1, 1202, "G", 1, 300);
+        await UpisiAsync(2, 0, null, LocalDbContext.TimeoutTip, 1, 200);
+        var repo = new DogadjajRepository();
+        foreach (var d in (await UcitanaUtakmica.UcitajAsync(s => s)).Dogadjaji.Where(d => d.Team == 2))
+            await repo.UpdateDogadjajAsync(new Dogadjaj { Id = d.Id, IsCanceled = true });
+
+        var u = await UcitanaUtakmica.UcitajAsync(s => s);
+
+        Assert.Equal([false, true, true], u.Dogadjaji.OrderBy(d => d.CreatedAt).Select(d => d.IsCanceled));
+        Assert.Equal(0, u.TimeoutiGosti);
+        var strana = Assert.Single(ZapisnikPrintContext.Napravi(u, domaciBela: true, null, s => s));
+        Assert.Equal(["1 06:40 G 1:0"], strana.Dogadjaji.Select(d => $"{d.Period} {d.Vreme} {d.Tip} {d.Rezultat}"));
+        MainWindowViewModel.RekalkulisiRezultate(u.Dogadjaji);
+        Assert.Null(u.Dogadjaji.Single(d => d.TipDogadjajaId == "G" && d.Team == 2).TrenutniRezultat);
     }
 
     [Fact]

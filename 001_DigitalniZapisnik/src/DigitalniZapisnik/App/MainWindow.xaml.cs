@@ -28,6 +28,7 @@ namespace DigitalniZapisnik.App
         private readonly ApiClientService _api = new();
         private readonly DogadjajRepository _repo = new();
         private UcitanaUtakmica? _ucitana;
+        private int _syncUtakmicaId;
 
         public MainWindow()
         {
@@ -81,7 +82,12 @@ namespace DigitalniZapisnik.App
 
                 if (UtakmicaId > 0)
                 {
-                    _vm.InitSync(UtakmicaId, _api);
+                    // Jedan SyncService po utakmici: novi samo kada je učitana druga utakmica.
+                    if (UtakmicaId != _syncUtakmicaId)
+                    {
+                        _vm.InitSync(UtakmicaId, _api);
+                        _syncUtakmicaId = UtakmicaId;
+                    }
                     _vm.ForceSyncNow();
                 }
             }
@@ -157,6 +163,7 @@ namespace DigitalniZapisnik.App
 
             if (IzmeneZabranjene()) return;
 
+            var (period, vreme) = PeriodTime.GetValues();
             var dialog = new AddGameEvent(
                 UtakmicaId,
                 domaci ? _vm.Domaci : _vm.Gosti,
@@ -164,8 +171,8 @@ namespace DigitalniZapisnik.App
                 igrac.Broj,
                 igrac.PrezimeIme,
                 domaci ? _vm.Utakmica.KlubDomaci : _vm.Utakmica.KlubGosti,
-                _vm.TrenutniPeriod,
-                _vm.TrenutnoVremeSekundi,
+                period,
+                vreme,
                 domaci,
                 _vm.GetUkupnoGreskiZaIgraca) { Owner = this };
 
@@ -211,6 +218,12 @@ namespace DigitalniZapisnik.App
             if (IzmeneZabranjene()) return;
 
             bool domaci = (string)((FrameworkElement)sender).Tag == "1";
+            if ((domaci ? _vm.Utakmica.TimeoutDomaci : _vm.Utakmica.TimeoutGosti).All(t => t))
+            {
+                MessageDialog.Show("Ekipa je već iskoristila oba timeout-a.", "TIMEOUT", MessageBoxButton.OK);
+                return;
+            }
+
             var (period, vreme) = PeriodTime.GetValues();
             var timeout = new Dogadjaj
             {
@@ -250,14 +263,14 @@ namespace DigitalniZapisnik.App
                 red.Ime = dialog.NovoIme;
                 red.Prezime = dialog.NovoPrezime;
                 await db.SaveChangesAsync();
-
-                igrac.Ime = ImenaPrikaz.Localize(red.Ime);
-                igrac.Prezime = ImenaPrikaz.Localize(red.Prezime);
             }
             catch (Exception ex)
             {
                 MessageDialog.Show("Ime igrača nije sačuvano.\n\nDetalj: " + ex.Message, "IZMENA IGRAČA", MessageBoxButton.OK);
+                return;
             }
+
+            await UcitajAsync();
         }
 
         private void BojeKapica_Changed(object sender, RoutedEventArgs e)

@@ -1,7 +1,8 @@
 /*
  * ICommand implementations for the view models. SimpleCommand runs a synchronous action,
  * AsyncCommand awaits a task; both take an optional CanExecute predicate over the typed command
- * parameter, and RaiseCanExecuteChanged tells bound controls to ask it again.
+ * parameter, and RaiseCanExecuteChanged tells bound controls to ask it again. A parameter that is
+ * not a T (the placeholder item WPF hands a row while the list is cleared) cannot execute and is ignored.
  */
 using System.Windows.Input;
 
@@ -20,9 +21,12 @@ namespace DigitalniZapisnik.App.ViewModels
 
         public event EventHandler? CanExecuteChanged;
 
-        public bool CanExecute(object? parameter) => _canExecute == null || _canExecute((T)parameter!);
+        public bool CanExecute(object? parameter) => parameter is T t && (_canExecute == null || _canExecute(t));
 
-        public void Execute(object? parameter) => _execute((T)parameter!);
+        public void Execute(object? parameter)
+        {
+            if (parameter is T t) _execute(t);
+        }
 
         public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
@@ -40,9 +44,12 @@ namespace DigitalniZapisnik.App.ViewModels
 
         public event EventHandler? CanExecuteChanged;
 
-        public bool CanExecute(object? parameter) => _canExecute == null || _canExecute((T)parameter!);
+        public bool CanExecute(object? parameter) => parameter is T t && (_canExecute == null || _canExecute(t));
 
-        public async void Execute(object? parameter) => await _execute((T)parameter!);
+        public async void Execute(object? parameter)
+        {
+            if (parameter is T t) await _execute(t);
+        }
 
         public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }

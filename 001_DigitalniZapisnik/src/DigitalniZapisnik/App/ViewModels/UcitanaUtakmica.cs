@@ -1,7 +1,8 @@
 /*
  * The stored match turned into the view models that the main window shows and the scoresheet
- * prints: both rosters by club, the officials of each club and of the match, and the active events
- * from DogadjajRepository with the actor's name, cap number, club and event type name. Names go
+ * prints: both rosters by club, the officials of each club and of the match, and every event of the
+ * match, cancelled ones included so they can be restored, with the actor's name, cap number, club
+ * and event type name. Names go
  * through the given display function (ImenaPrikaz.Localize in the program), so the database keeps
  * the Latin original. An empty database gives an empty match with Id 0.
  */
@@ -41,6 +42,7 @@ namespace DigitalniZapisnik.App.ViewModels
             List<UtakmicaIgrac> igraci;
             List<UtakmicaSluzbenoLice> lica;
             Dictionary<string, string> tipovi;
+            List<Dogadjaj> dogadjaji;
 
             using (var db = new LocalDbContext())
             {
@@ -55,14 +57,18 @@ namespace DigitalniZapisnik.App.ViewModels
                     .OrderBy(s => s.Id)
                     .ToListAsync();
                 tipovi = await db.Set<TipDogadjaja>().AsNoTracking().ToDictionaryAsync(t => t.Id, t => t.Naziv);
+                // Svi događaji, i poništeni (redosled kao u DogadjajRepository), da bi poništavanje moglo da se opozove.
+                dogadjaji = await db.Dogadjaji.AsNoTracking()
+                    .Where(d => d.UtakmicaId == model.Id)
+                    .OrderByDescending(d => d.CreatedAt)
+                    .ToListAsync();
             }
 
-            // Događaji dolaze iz DogadjajRepository, koji otvara svoj kontekst.
-            await u.PopuniAsync(igraci, lica, tipovi);
+            u.Popuni(igraci, lica, tipovi, dogadjaji);
             return u;
         }
 
-        private async Task PopuniAsync(List<UtakmicaIgrac> igraci, List<UtakmicaSluzbenoLice> lica, Dictionary<string, string> tipovi)
+        private void Popuni(List<UtakmicaIgrac> igraci, List<UtakmicaSluzbenoLice> lica, Dictionary<string, string> tipovi, List<Dogadjaj> dogadjaji)
         {
             foreach (var i in igraci)
             {
@@ -103,7 +109,7 @@ namespace DigitalniZapisnik.App.ViewModels
             var svaLica = DomaciSluzbenaLica.Concat(GostiSluzbenaLica).Concat(UtakmicaSluzbenaLica)
                 .ToDictionary(l => l.UtakmicaSluzbenoLiceId);
 
-            foreach (var d in await new DogadjajRepository().GetDogadjajiByUtakmicaAsync(Model.Id))
+            foreach (var d in dogadjaji)
             {
                 IgracViewModel? igrac = null;
                 SluzbenoLiceViewModel? lice = null;
