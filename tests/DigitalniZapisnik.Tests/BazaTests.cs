@@ -33,9 +33,9 @@ public class BazaTests : SaBazom
     }
 
     [Fact]
-    public async Task PlainBazaStarijeVerzije_SeSifrujeSaIstimRedovima()
+    public async Task PlainBazaStarijeVerzije_SeSifrujeSaIstimRedovimaIDobijaNoveKolone()
     {
-        // The schema of a plain database left by an older version: the same tables, no key.
+        // A plain database left by an older version: no key, and Utakmice of the older model.
         Directory.CreateDirectory(Path.GetDirectoryName(DatabaseHelper.DbPath)!);
         LocalDbKeyStore.CreateKey();
         string sema;
@@ -49,7 +49,7 @@ public class BazaTests : SaBazom
         {
             plain.Open();
             using var cmd = plain.CreateCommand();
-            cmd.CommandText = sema + "INSERT INTO Utakmice (Id, Kolo, RedniBroj, DomacinKlubId, GostKlubId, Sezona, Kategorija, DomacinKlubNaziv, GostKlubNaziv, Mesto, TipTakmicenja, IsFinished, IsFinishedSynced) " +
+            cmd.CommandText = sema + StariModel + "INSERT INTO Utakmice (Id, Kolo, RedniBroj, DomacinKlubId, GostKlubId, Sezona, Kategorija, DomacinKlubNaziv, GostKlubNaziv, Mesto, TipTakmicenja, IsFinished, IsFinishedSynced) " +
                               "VALUES (5101, 7, 31, 11, 12, '', '', 'VK Sava', 'VK Dunav', 'Beograd', '', 0, 0);" +
                               "INSERT INTO Dogadjaji (Id, UtakmicaId, Team, TipDogadjajaId, ActorType, Period, Vreme, IsSynced, IsCanceled, CreatedAt) " +
                               "VALUES ($id, 5101, 1, 'G', 1, 2, 300, 0, 0, '2027-01-16 18:20:00');";
@@ -65,9 +65,25 @@ public class BazaTests : SaBazom
         using var sifrovana = new LocalDbContext();
         var utakmica = sifrovana.Utakmice.Single();
         Assert.Equal(("VK Sava", "Beograd", 7), (utakmica.DomacinKlubNaziv, utakmica.Mesto, utakmica.Kolo));
+        Assert.Equal((null, null, null), (utakmica.CodeUtakmice, utakmica.KrajUtakmice, utakmica.IzvezenoAt));
         var gol = sifrovana.Dogadjaji.Single();
         Assert.Equal((id, 2, 300), (gol.Id, gol.Period, gol.Vreme));
+
+        // An encrypted database of the older model gets the columns as well.
+        using (var stara = DbConnectionFactory.CreateConnection())
+        {
+            stara.Open();
+            using var cmd = stara.CreateCommand();
+            cmd.CommandText = StariModel;
+            cmd.ExecuteNonQuery();
+        }
+        Assert.Null(await DatabaseHelper.EnsureDatabaseExistsAsync());
+        using var dopunjena = new LocalDbContext();
+        Assert.Null(dopunjena.Utakmice.Single().CodeUtakmice);
     }
+
+    private const string StariModel =
+        "ALTER TABLE Utakmice DROP COLUMN KrajUtakmice; ALTER TABLE Utakmice DROP COLUMN CodeUtakmice; ALTER TABLE Utakmice DROP COLUMN IzvezenoAt;";
 
     [Theory]
     [InlineData(false)] // key file there, but wrapped for another user

@@ -1,8 +1,8 @@
 /*
  * Location and lifecycle of the local database file. EnsureDatabaseExistsAsync is the start-up
  * step that joins the key store and the encryption migrator: it makes a key and an encrypted
- * database on first run, encrypts a plain database left by an older version, and sets aside a
- * database whose key is lost. The other members answer the questions that import, the integrity
+ * database on first run, encrypts a plain database left by an older version, adds the columns that
+ * the older model of Utakmice lacks, and sets aside a database whose key is lost. The other members answer the questions that import, the integrity
  * guard and the migrator ask about the stored match, and move the file aside when asked.
  */
 using System.IO;
@@ -66,7 +66,30 @@ namespace DigitalniZapisnik.App.Data
             else if (!imaBazu)
                 await NapraviBazuAsync();
 
+            if (imaBazu)
+                await DodajKoloneStarogModelaAsync();
+
             return upozorenje;
+        }
+
+        /// <summary>
+        /// Stariji model utakmice nema ove kolone; takva utakmica se učitava sa praznim vrednostima.
+        /// </summary>
+        private static async Task DodajKoloneStarogModelaAsync()
+        {
+            using var connection = DbConnectionFactory.CreateConnection();
+            await connection.OpenAsync();
+
+            foreach (var kolona in new[] { "KrajUtakmice", "CodeUtakmice", "IzvezenoAt" })
+            {
+                if (await ColumnExistsAsync(connection, "Utakmice", kolona))
+                    continue;
+
+                using var command = connection.CreateCommand();
+                command.CommandText = $"ALTER TABLE \"Utakmice\" ADD COLUMN \"{kolona}\" TEXT NULL;";
+                await command.ExecuteNonQueryAsync();
+                FileLogger.Write($"Lokalna baza: dodata kolona Utakmice.{kolona}.");
+            }
         }
 
         private static async Task NapraviBazuAsync()

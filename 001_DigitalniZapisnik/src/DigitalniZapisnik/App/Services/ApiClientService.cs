@@ -16,8 +16,8 @@ namespace DigitalniZapisnik.App.Services
 
         public ApiClientService()
         {
-            // ✅ Api bazni URL je fiksiran (sada)
-            string apiBaseUrl = "https://api.example".Trim();
+            // Api bazni URL: iz DIGITALNIZAPISNIK_API_URL kada je podešen, inače fiksirani
+            string apiBaseUrl = (Environment.GetEnvironmentVariable("DIGITALNIZAPISNIK_API_URL") ?? "https://api.example").Trim();
 
             if (string.IsNullOrWhiteSpace(apiBaseUrl))
                 throw new InvalidOperationException("ApiBaseUrl nije podešen.");
