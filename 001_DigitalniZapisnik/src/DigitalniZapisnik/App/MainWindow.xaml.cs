@@ -97,6 +97,11 @@ namespace DigitalniZapisnik.App
             }
         }
 
+        /// <summary>
+        /// Dugmad i liste domaćina nose Tag "1", gostiju "2".
+        /// </summary>
+        private static bool JeDomaci(object sender) => (string)((FrameworkElement)sender).Tag == "1";
+
         private static void Zameni<T>(ICollection<T> cilj, IEnumerable<T> izvor)
         {
             cilj.Clear();
@@ -153,7 +158,7 @@ namespace DigitalniZapisnik.App
 
         private async void DogadjajIgraca_Click(object sender, RoutedEventArgs e)
         {
-            bool domaci = (string)((FrameworkElement)sender).Tag == "1";
+            bool domaci = JeDomaci(sender);
             var lista = domaci ? LstDomaci : LstGosti;
             if (lista.SelectedItem is not IgracViewModel igrac)
             {
@@ -190,7 +195,7 @@ namespace DigitalniZapisnik.App
 
         private async Task KartonAsync(object sender, string tip)
         {
-            int team = (string)((FrameworkElement)sender).Tag == "1" ? 1 : 2;
+            int team = JeDomaci(sender) ? 1 : 2;
             var lice = team == 1 ? _vm.SelectedDomaciSluzbenoLice : _vm.SelectedGostiSluzbenoLice;
             if (lice == null)
             {
@@ -217,7 +222,7 @@ namespace DigitalniZapisnik.App
         {
             if (IzmeneZabranjene()) return;
 
-            bool domaci = (string)((FrameworkElement)sender).Tag == "1";
+            bool domaci = JeDomaci(sender);
             if ((domaci ? _vm.Utakmica.TimeoutDomaci : _vm.Utakmica.TimeoutGosti).All(t => t))
             {
                 MessageDialog.Show("Ekipa je već iskoristila oba timeout-a.", "TIMEOUT", MessageBoxButton.OK);
@@ -242,7 +247,7 @@ namespace DigitalniZapisnik.App
 
         private async void IzmeniIme_Click(object sender, RoutedEventArgs e)
         {
-            var lista = (string)((FrameworkElement)sender).Tag == "1" ? LstDomaci : LstGosti;
+            var lista = JeDomaci(sender) ? LstDomaci : LstGosti;
             if (lista.SelectedItem is not IgracViewModel igrac)
             {
                 MessageDialog.Show("Izaberite igrača.", "IZMENA IGRAČA", MessageBoxButton.OK);

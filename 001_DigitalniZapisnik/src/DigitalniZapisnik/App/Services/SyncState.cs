@@ -10,10 +10,7 @@ namespace DigitalniZapisnik.App.Services
         Offline,
         Error
     }
-}
 
-namespace DigitalniZapisnik.App.Services
-{
     /// <summary>
     /// Stanje jednog prolaza sinhronizacije: PendingCount je broj neposlatih događaja (-1 kada brojanje nije uspelo).
     /// </summary>
