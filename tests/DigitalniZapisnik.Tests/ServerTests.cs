@@ -14,6 +14,16 @@ namespace DigitalniZapisnik.Tests;
 
 public class ServerTests : SaBazom
 {
+    /// <summary>A context that reports when it is disposed.</summary>
+    private sealed class Zatvaran(Action zatvoren) : LocalDbContext
+    {
+        public override void Dispose()
+        {
+            base.Dispose();
+            zatvoren();
+        }
+    }
+
     /// <summary>Runs one sync pass and returns the status it ends with.</summary>
     private static async Task<SyncProgress> ProlazAsync(SyncService sync)
     {
@@ -129,10 +139,15 @@ public class ServerTests : SaBazom
         ugasen.Stop();
         var api = new ApiClientService();
         api.Client.BaseAddress = new Uri($"http://127.0.0.1:{port}/");
-        var sync = new SyncService(() => new LocalDbContext(), api, 5101);
+        var zatvoreni = new SemaphoreSlim(0);
+        var sync = new SyncService(() => new Zatvaran(() => zatvoreni.Release()), api, 5101);
 
         var status = await ProlazAsync(sync);
         sync.Stop();
+        // After reporting Offline the pass still reads the database (its third context) to decide on
+        // a retry; the folder is removed only once that read is done.
+        for (var i = 0; i < 3; i++)
+            Assert.True(await zatvoreni.WaitAsync(TimeSpan.FromSeconds(30)));
 
         Assert.Equal((SyncState.Offline, 2, "NEMA INTERNETA"), (status.State, status.PendingCount, status.Message));
     }
