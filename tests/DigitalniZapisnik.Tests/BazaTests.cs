@@ -130,7 +130,14 @@ public class BazaTests : SaBazom
         var vracen = Assert.Single(await repo.GetDogadjajiByUtakmicaAsync(5101));
         Assert.False(vracen.IsSynced);
         Assert.NotNull(vracen.UpdatedAt);
-        Assert.Equal(3, promene);
+
+        // A synced event that is cancelled goes to the server again.
+        using (var db = new LocalDbContext())
+            await db.Dogadjaji.ExecuteUpdateAsync(s => s.SetProperty(d => d.IsSynced, true));
+        await repo.FlagAsCanceledAsync(upisan.Id);
+        using (var db = new LocalDbContext())
+            Assert.Equal((true, false), db.Dogadjaji.AsEnumerable().Select(d => (d.IsCanceled, d.IsSynced)).Single());
+        Assert.Equal(4, promene);
 
         await DatabaseHelper.ResetDatabaseAsync();
         Assert.Equal(0, await repo.GetDogadjajCountAsync());

@@ -63,9 +63,9 @@ namespace Common
                 var canonicalJson = CanonicalJson.Serialize(payload);
                 var sha256 = Sha256Base64(canonicalJson);
 
-                // The hash is compared as base64 of SHA-256 over UTF-8, and the comparison is
-                // case-sensitive.
-                if (!string.Equals(sha256, snap.CanonicalSha256, StringComparison.Ordinal))
+                // The hash is compared as base64 of SHA-256 over UTF-8 with the hash of the signed
+                // JSON itself, not with the stored hash field, and the comparison is case-sensitive.
+                if (!string.Equals(sha256, Sha256Base64(snap.CanonicalJson), StringComparison.Ordinal))
                 {
                     Fail("Podaci u lokalnoj bazi su promenjeni u odnosu na potpisani paket.");
                     return Task.CompletedTask;

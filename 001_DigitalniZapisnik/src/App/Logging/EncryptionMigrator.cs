@@ -64,9 +64,9 @@ public static class EncryptionMigrator
         return backups.Length - failed.Count;
     }
 
-    // Best-effort: greška pri vraćanju se samo beleži, ne ruši aplikaciju.
+    // Best-effort: greška pri vraćanju se beleži i vraća false, ne ruši aplikaciju.
     // Neuspela šifrovana baza se pre vraćanja preimenuje.
-    private static void RestoreFromBackup(string backupPath, string backupTag)
+    private static bool RestoreFromBackup(string backupPath, string backupTag)
     {
         try
         {
@@ -81,10 +81,12 @@ public static class EncryptionMigrator
             // visible again.
             File.SetAttributes(DatabaseHelper.DbPath, FileAttributes.Normal);
             FileLogger.Write($"Stara baza vraćena iz backup-a; neuspela šifrovana baza sačuvana kao {lostName}.");
+            return true;
         }
         catch (Exception ex)
         {
             FileLogger.Write($"Vraćanje iz backup-a nije uspelo: {ex.GetType().Name}: {ex.Message}");
+            return false;
         }
     }
 
@@ -300,8 +302,9 @@ public static class EncryptionMigrator
         catch (Exception ex)
         {
             FileLogger.Write($"Migracija nije uspela: {ex.GetType().Name}: {ex.Message}");
+            bool vracena = true;
             if (replaced)
-                RestoreFromBackup(backupPath, backupTag); // zamena već nastupila — vrati staru
+                vracena = RestoreFromBackup(backupPath, backupTag); // zamena već nastupila — vrati staru
             else
                 DeleteTempDatabase(tempPath); // stara još netaknuta
             // backupCreated is only true once the copy succeeded, so the message names a file that
@@ -312,7 +315,7 @@ public static class EncryptionMigrator
             // The original exception is kept as the inner exception for logging and diagnosis.
             throw new InvalidOperationException(
                 "Šifrovanje lokalne baze nije uspelo.\n\n" +
-                "Podaci nisu izgubljeni: baza je ostala nešifrovana. " +
+                (vracena ? "Podaci nisu izgubljeni: baza je ostala nešifrovana. " : "Stara baza nije vraćena iz rezervne kopije. ") +
                 backupNote + "\n\nAplikacija će se zatvoriti. Obratite se podršci.",
                 ex);
         }

@@ -367,8 +367,10 @@ public sealed class SyncService
         // Keeps at most one loop running, and none after Stop.
         if (_loopCts != null || _isStopped) return;
 
-        _loopCts = new CancellationTokenSource();
-        var token = _loopCts.Token;
+        // Installed atomically, because a pass on the thread pool may call StopLoop at the same time.
+        var cts = new CancellationTokenSource();
+        if (Interlocked.CompareExchange(ref _loopCts, cts, null) != null) return;
+        var token = cts.Token;
 
         Task.Run(async () =>
         {
@@ -390,8 +392,7 @@ public sealed class SyncService
     private void StopLoop()
     {
         // Cancels the loop's token, but a pass already queued by a tick still runs.
-        _loopCts?.Cancel();
-        _loopCts = null;
+        Interlocked.Exchange(ref _loopCts, null)?.Cancel();
     }
 
     private void OnSyncStatusChanged(SyncProgress status)

@@ -70,6 +70,7 @@ namespace DigitalniZapisnik.App.Data
             if (item != null)
             {
                 item.IsCanceled = true;
+                item.IsSynced = false;       // poništavanje treba da ide na server
                 item.UpdatedAt = DateTime.UtcNow;
                 await db.SaveChangesAsync();
                 RaiseChanged();

@@ -25,7 +25,8 @@ namespace DigitalniZapisnik.App.Services
             Client = new HttpClient
             {
                 BaseAddress = new Uri(apiBaseUrl.TrimEnd('/') + "/"),
-                Timeout = TimeSpan.FromSeconds(15)
+                // Each call sets its own timeout in SendAsync, which may be longer than 15 seconds.
+                Timeout = System.Threading.Timeout.InfiniteTimeSpan
             };
 
             Client.DefaultRequestHeaders.TryAddWithoutValidation("X-Secret-Key", SecretKey);

@@ -17,7 +17,7 @@ namespace DigitalniZapisnik.App.ViewModels
         public int Broj
         {
             get => _broj;
-            set => SetProperty(ref _broj, value);
+            set { if (SetProperty(ref _broj, value)) OnPropertyChanged(nameof(BrojIme)); }
         }
 
         public string Ime
@@ -26,7 +26,10 @@ namespace DigitalniZapisnik.App.ViewModels
             set
             {
                 if (SetProperty(ref _ime, value))
+                {
                     OnPropertyChanged(nameof(PrezimeIme));
+                    OnPropertyChanged(nameof(BrojIme));
+                }
             }
         }
 
@@ -36,7 +39,10 @@ namespace DigitalniZapisnik.App.ViewModels
             set
             {
                 if (SetProperty(ref _prezime, value))
+                {
                     OnPropertyChanged(nameof(PrezimeIme));
+                    OnPropertyChanged(nameof(BrojIme));
+                }
             }
         }
 
@@ -105,7 +111,10 @@ namespace DigitalniZapisnik.App.ViewModels
             set
             {
                 if (SetProperty(ref _iskljucenjeSPZ, value))
+                {
                     OnPropertyChanged(nameof(PrikaziBrojKazni));
+                    OnPropertyChanged(nameof(IsVanIgre));
+                }
             }
         }
 
@@ -115,7 +124,10 @@ namespace DigitalniZapisnik.App.ViewModels
             set
             {
                 if (SetProperty(ref _iskljucenjeBPZ, value))
+                {
                     OnPropertyChanged(nameof(PrikaziBrojKazni));
+                    OnPropertyChanged(nameof(IsVanIgre));
+                }
             }
         }
 

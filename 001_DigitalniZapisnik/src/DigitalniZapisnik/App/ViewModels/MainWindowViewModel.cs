@@ -248,6 +248,7 @@ namespace DigitalniZapisnik.App.ViewModels
             // event and restores a cancelled one. The database row receives the new value with
             // IsSynced false, so the sync sends it again.
             d.IsCanceled = !d.IsCanceled;
+            bool sacuvano = false;
 
             try
             {
@@ -258,6 +259,7 @@ namespace DigitalniZapisnik.App.ViewModels
                     UpdatedAt = DateTime.UtcNow,
                     IsSynced = false
                 });
+                sacuvano = true;
 
                 // The order matters: persist first, then start sync, then reload the list, then
                 // rebuild cards from the reloaded Dogadjaji.
@@ -273,12 +275,14 @@ namespace DigitalniZapisnik.App.ViewModels
                     RekonstruisiKartoneSluzbenihLicaIzDogadjaja();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // A failed update takes the flip back, so the view model keeps the stored value.
+                if (!sacuvano) d.IsCanceled = !d.IsCanceled;
+                MessageBox.Show(ex.Message, "Greška", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
-            // Runs even when the update throws, because the flip on the view model has already
-            // happened and the player tallies must follow it.
+            // Runs even when something throws, so the player tallies follow the view model.
             RefreshStatistika();
         }
 
@@ -435,7 +439,6 @@ namespace DigitalniZapisnik.App.ViewModels
                 // marked unsynced so the sync sends both.
                 dog.IsCanceled = true;
                 dog.UpdatedAt = DateTime.UtcNow;
-                vm.IsCanceled = true;
                 dog.IsSynced = false;
 
                 // The new event copies type, period and time, gets a new Guid, and is attributed
@@ -460,6 +463,8 @@ namespace DigitalniZapisnik.App.ViewModels
                 // One SaveChangesAsync stores both the cancellation and the new event, so EF Core
                 // commits them together.
                 await db.SaveChangesAsync();
+                // The view model follows only once both rows are stored.
+                vm.IsCanceled = true;
 
                 // Unlike ForceSyncNow, this call does nothing when sync has not been initialized,
                 // and it reports no error.

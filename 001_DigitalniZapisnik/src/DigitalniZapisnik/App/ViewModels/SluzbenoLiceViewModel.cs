@@ -17,7 +17,7 @@ namespace DigitalniZapisnik.App.ViewModels
         public string Funkcija
         {
             get => _funkcija;
-            set => SetProperty(ref _funkcija, value);
+            set { if (SetProperty(ref _funkcija, value)) OnPropertyChanged(nameof(PrezimeImeFunkcija)); }
         }
 
         public string Ime
@@ -26,7 +26,11 @@ namespace DigitalniZapisnik.App.ViewModels
             set
             {
                 if (SetProperty(ref _ime, value))
+                {
                     OnPropertyChanged(nameof(PrezimeImeFunkcija));
+                    OnPropertyChanged(nameof(PrezimeIme));
+                    OnPropertyChanged(nameof(PrezimeImeSaKartonom));
+                }
             }
         }
 
@@ -36,7 +40,11 @@ namespace DigitalniZapisnik.App.ViewModels
             set
             {
                 if (SetProperty(ref _prezime, value))
+                {
                     OnPropertyChanged(nameof(PrezimeImeFunkcija));
+                    OnPropertyChanged(nameof(PrezimeIme));
+                    OnPropertyChanged(nameof(PrezimeImeSaKartonom));
+                }
             }
         }
 
