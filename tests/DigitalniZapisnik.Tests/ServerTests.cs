@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -56,6 +57,13 @@ public class ServerTests : SaBazom
             await db.UtakmicaSluzbenaLica.Where(s => s.Id == 903).ExecuteUpdateAsync(s => s.SetProperty(x => x.Prezime, "Drugi"));
         using (var db = new LocalDbContext())
             Assert.False(IntegrityGuard.VerifySnapshot(db, db.MatchSnapshot.Single()));
+
+        // The canonical form does not depend on the culture: "Lj" is one letter in sr-Latn-RS, not in sr-Cyrl-RS.
+        (dto.SluzbenaLica[0].Prezime, dto.SluzbenaLica[1].Prezime) = ("Lukić", "Ljubić");
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("sr-Latn-RS");
+        var naServeru = CanonicalJson.Serialize(CanonicalBuilder.From(dto));
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("sr-Cyrl-RS");
+        Assert.Equal(naServeru, CanonicalJson.Serialize(CanonicalBuilder.From(dto)));
     }
 
     [Fact]

@@ -106,10 +106,10 @@ namespace Common
                     (x.Funkcija ?? "").Trim(),
                     (x.Ime ?? "").Trim(),
                     (x.Prezime ?? "").Trim()))
-                .OrderBy(o => o.FunkcijaId)
+                .OrderBy(o => o.FunkcijaId, StringComparer.Ordinal)
                 .ThenBy(o => o.UtakmicaKlubId ?? int.MaxValue)
-                .ThenBy(o => o.Prezime)
-                .ThenBy(o => o.Ime)
+                .ThenBy(o => o.Prezime, StringComparer.Ordinal)
+                .ThenBy(o => o.Ime, StringComparer.Ordinal)
                 .ToList();
 
             var domacin = new CanonicalClub(u.DomacinKlubId, (u.DomacinKlubNaziv ?? "").Trim());

@@ -13,10 +13,10 @@ public static class CanonicalBuilder
                 (x.Funkcija ?? "").Trim(),
                 (x.Ime ?? "").Trim(),
                 (x.Prezime ?? "").Trim()))
-            .OrderBy(x => x.FunkcijaId)
+            .OrderBy(x => x.FunkcijaId, StringComparer.Ordinal)
             .ThenBy(x => x.UtakmicaKlubId ?? int.MaxValue)
-            .ThenBy(x => x.Prezime)
-            .ThenBy(x => x.Ime)
+            .ThenBy(x => x.Prezime, StringComparer.Ordinal)
+            .ThenBy(x => x.Ime, StringComparer.Ordinal)
             .ToList();
 
         return new CanonicalMatchPayload(

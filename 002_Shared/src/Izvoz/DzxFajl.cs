@@ -95,7 +95,7 @@ public static class DzxFajl
             sadrzajBytes = Convert.FromBase64String(omotac.Sadrzaj);
             hmacBytes = Convert.FromBase64String(omotac.Hmac);
         }
-        catch (Exception ex) when (ex is JsonException or FormatException)
+        catch (Exception ex) when (ex is JsonException or FormatException or ArgumentNullException)
         {
             return DzxRezultat.Odbij("Neispravan format fajla.");
         }
