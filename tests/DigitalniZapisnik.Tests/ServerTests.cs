@@ -9,6 +9,7 @@ using DigitalniZapisnik.App.Services;
 using Microsoft.EntityFrameworkCore;
 using Shared.Canonical;
 using Shared.Contracts;
+using Shared.Helper;
 using Shared.Izvoz;
 
 namespace DigitalniZapisnik.Tests;
@@ -64,6 +65,13 @@ public class ServerTests : SaBazom
         var naServeru = CanonicalJson.Serialize(CanonicalBuilder.From(dto));
         CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("sr-Cyrl-RS");
         Assert.Equal(naServeru, CanonicalJson.Serialize(CanonicalBuilder.From(dto)));
+
+        // So is the event hash: hr-HR writes the -1 of an event with no actor with its own minus sign.
+        var bezAktera = new[] { new DogadjajDto { TipDogadjajaId = "T" } };
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        var invarijantno = DogadjajHash.ComputeHex(bezAktera);
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("hr-HR");
+        Assert.Equal(invarijantno, DogadjajHash.ComputeHex(bezAktera));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -62,7 +63,8 @@ public static class DogadjajHash
         var tip = (tipDogadjajaId ?? "").Trim().ToUpperInvariant();
         var aid = actorId ?? -1;
         var can = isCanceled ? 1 : 0;
-        return
-            $"{id:N}|{utakmicaId}|{team}|{actorType}|{aid}|{tip}|{period}|{vreme}|{can}";
+        // Invariant, so a missing actor's -1 is not written with a culture's own minus sign.
+        return string.Create(CultureInfo.InvariantCulture,
+            $"{id:N}|{utakmicaId}|{team}|{actorType}|{aid}|{tip}|{period}|{vreme}|{can}");
     }
 }
