@@ -14,56 +14,36 @@ namespace App.Logging
     {
         public static bool VerifyWithEmbeddedKey(byte[] data, string signatureBase64)
         {
-            bool flag = data == null || data.Length == 0;
-            bool result;
-            if (flag)
+            if (data == null || data.Length == 0)
             {
-                result = false;
+                return false;
             }
-            else
+            if (string.IsNullOrWhiteSpace(signatureBase64))
             {
-                bool flag2 = string.IsNullOrWhiteSpace(signatureBase64);
-                if (flag2)
-                {
-                    result = false;
-                }
-                else
-                {
-                    byte[] array;
-                    try
-                    {
-                        array = Convert.FromBase64String(signatureBase64);
-                    }
-                    catch
-                    {
-                        return false;
-                    }
-                    ECDsa eCDsa = ECDsa.Create();
-                    string publicKeyPem;
-                    try
-                    {
-                        publicKeyPem = EmbeddedPublicKey.ReadPem();
-                        eCDsa.ImportFromPem(publicKeyPem);
-                        // Relies on the default signature format of ECDsa.VerifyData, which is
-                        // IEEE P1363, after standard base64 decoding.
-                        result = eCDsa.VerifyData(data, array, HashAlgorithmName.SHA256);
-                    }
-                    finally
-                    {
-                        if (eCDsa != null)
-                        {
-                            eCDsa.Dispose();
-                        }
-                    }
-                }
+                return false;
             }
-            return result;
+            byte[] signature;
+            try
+            {
+                signature = Convert.FromBase64String(signatureBase64);
+            }
+            catch
+            {
+                return false;
+            }
+            using (ECDsa eCDsa = ECDsa.Create())
+            {
+                eCDsa.ImportFromPem(EmbeddedPublicKey.ReadPem());
+                // Relies on the default signature format of ECDsa.VerifyData, which is
+                // IEEE P1363, after standard base64 decoding.
+                return eCDsa.VerifyData(data, signature, HashAlgorithmName.SHA256);
+            }
         }
         public static bool VerifyUtf8WithEmbeddedKey(string text, string signatureBase64)
         {
             // Encoding a null text throws ArgumentNullException before any verification. An empty
             // string gives zero bytes, for which VerifyWithEmbeddedKey returns false.
-            return EmbeddedKeyVerifier.VerifyWithEmbeddedKey(System.Text.Encoding.UTF8.GetBytes(text), signatureBase64);
+            return VerifyWithEmbeddedKey(System.Text.Encoding.UTF8.GetBytes(text), signatureBase64);
         }
     }
 }

@@ -23,16 +23,14 @@ namespace App.Logging
             Assembly assembly = typeof(EmbeddedPublicKey).Assembly;
             // If several resource names end with this suffix, the first one in
             // GetManifestResourceNames order is read.
-            string resourceName = assembly.GetManifestResourceNames().FirstOrDefault<string>(name => name.EndsWith("ecdsa_public.pem", StringComparison.OrdinalIgnoreCase));
-            bool notFound = resourceName == null;
-            if (notFound)
+            string resourceName = assembly.GetManifestResourceNames().FirstOrDefault(name => name.EndsWith(PublicKeyResourceName, StringComparison.OrdinalIgnoreCase));
+            if (resourceName == null)
             {
-                throw new InvalidOperationException("Embedded resource 'ecdsa_public.pem' nije pronađen. Proveri Build Action=Embedded Resource.");
+                throw new InvalidOperationException("Embedded resource '" + PublicKeyResourceName + "' nije pronađen. Proveri Build Action=Embedded Resource.");
             }
             using (Stream stream = assembly.GetManifestResourceStream(resourceName))
             {
-                bool noStream = stream == null;
-                if (noStream)
+                if (stream == null)
                 {
                     throw new InvalidOperationException("Ne mogu da otvorim stream za resurs '" + resourceName + "'.");
                 }
@@ -47,24 +45,15 @@ namespace App.Logging
             // A leading BOM and surrounding whitespace are stripped, CRLF and lone CR become LF,
             // and the text is made to end with exactly one LF. A PEM saved with Windows line
             // endings and a blank last line therefore hashes the same as its Unix form.
-            string pem = EmbeddedPublicKey.ReadPem().TrimStart(new char[]
-            {
-                '\uFEFF'
-            }).Trim();
+            string pem = ReadPem().TrimStart('\uFEFF').Trim();
             pem = pem.Replace("\r\n", "\n").Replace("\r", "\n");
-            pem = pem.TrimEnd(new char[]
-            {
-                '\n'
-            }) + "\n";
+            pem = pem.TrimEnd('\n') + "\n";
             byte[] pemBytes = Encoding.UTF8.GetBytes(pem);
             byte[] hash = SHA256.HashData(pemBytes);
             // The 32-byte SHA-256 digest becomes 44 base64 characters, one of them '='. Removing
             // that padding and mapping to the URL-safe alphabet gives a 43-character base64url
             // fingerprint.
-            return Convert.ToBase64String(hash).TrimEnd(new char[]
-            {
-                '='
-            }).Replace('+', '-').Replace('/', '_');
+            return Convert.ToBase64String(hash).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
     }
 }

@@ -18,8 +18,7 @@ namespace App.Logging
             error = "";
             try
             {
-                bool flag = string.IsNullOrWhiteSpace(canonicalJson);
-                if (flag)
+                if (string.IsNullOrWhiteSpace(canonicalJson))
                 {
                     error = "CanonicalJson is empty.";
                     return false;
@@ -27,13 +26,13 @@ namespace App.Logging
                 byte[] bytes = Encoding.UTF8.GetBytes(canonicalJson);
                 // The signature here is base64url, whereas EmbeddedKeyVerifier expects standard
                 // base64.
-                byte[] array = JsonSignatureVerifier.Base64UrlToBytes(signature);
+                byte[] signatureBytes = Base64UrlToBytes(signature);
                 using (ECDsa eCDsa = ECDsa.Create())
                 {
                     eCDsa.ImportFromPem(publicKeyPem);
                     // IeeeP1363 means the signature is r and s concatenated as fixed-size fields,
                     // not DER, so a DER-encoded signature fails here.
-                    return eCDsa.VerifyData(bytes, array, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+                    return eCDsa.VerifyData(bytes, signatureBytes, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
                 }
             }
             catch (Exception ex)
@@ -44,32 +43,25 @@ namespace App.Logging
         }
         public static byte[] DecodeBase64Url(string s)
         {
-            return JsonSignatureVerifier.Base64UrlToBytes(s);
+            return Base64UrlToBytes(s);
         }
         private static byte[] Base64UrlToBytes(string s)
         {
-            bool flag = string.IsNullOrWhiteSpace(s);
-            byte[] result;
-            if (flag)
+            if (string.IsNullOrWhiteSpace(s))
             {
-                result = Array.Empty<byte>();
+                return Array.Empty<byte>();
             }
-            else
+            s = s.Trim();
+            s = s.Replace('-', '+').Replace('_', '/');
+            // Padding restores a length divisible by 4. A 43-character input has remainder 3
+            // and gets one '=', and remainder 2 gets two. Remainder 1 receives three '=',
+            // which FromBase64String rejects.
+            int remainder = s.Length % 4;
+            if (remainder != 0)
             {
-                s = s.Trim();
-                s = s.Replace('-', '+').Replace('_', '/');
-                // Padding restores a length divisible by 4. A 43-character input has remainder 3
-                // and gets one '=', and remainder 2 gets two. Remainder 1 receives three '=',
-                // which FromBase64String rejects.
-                int num = s.Length % 4;
-                bool flag2 = num != 0;
-                if (flag2)
-                {
-                    s += new string('=', 4 - num);
-                }
-                result = Convert.FromBase64String(s);
+                s += new string('=', 4 - remainder);
             }
-            return result;
+            return Convert.FromBase64String(s);
         }
     }
 }

@@ -11,7 +11,6 @@ namespace App.Logging
     public sealed class LocalDbKeyException : Exception
     {
         private readonly DigitalniZapisnik.App.Security.LocalDbKljucRazlog reason;
-        [System.Runtime.CompilerServices.SpecialName]
         public DigitalniZapisnik.App.Security.LocalDbKljucRazlog Reason()
         {
             return this.reason;

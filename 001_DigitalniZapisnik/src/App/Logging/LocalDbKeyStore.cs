@@ -21,21 +21,16 @@ namespace App.Logging
     {
         private const byte FormatVersion = 1;
         private const int KeyLength = 32;
-        [System.Runtime.CompilerServices.SpecialName]
         private static string GetKeyDirectory()
         {
             // The key file is looked for in the same directory as DatabaseHelper.DbPath, so
             // changing that path also changes where the key is expected.
-            string directory = Path.GetDirectoryName(DatabaseHelper.DbPath);
-            return directory;
+            return Path.GetDirectoryName(DatabaseHelper.DbPath);
         }
-        [System.Runtime.CompilerServices.SpecialName]
         public static string GetKeyFilePath()
         {
-            string directory = GetKeyDirectory();
-            return Path.Combine(directory, "cube_dz.dpapi");
+            return Path.Combine(GetKeyDirectory(), "cube_dz.dpapi");
         }
-        [System.Runtime.CompilerServices.SpecialName]
         public static bool KeyExists()
         {
             return File.Exists(GetKeyFilePath());
@@ -47,22 +42,21 @@ namespace App.Logging
         /// </summary>
         public static void CreateKey()
         {
-            bool exists = KeyExists();
-            if (exists)
+            if (KeyExists())
             {
                 throw new InvalidOperationException("Ključ lokalne baze već postoji i ne sme se zameniti.");
             }
             string directory = GetKeyDirectory();
             Directory.CreateDirectory(directory);
-            byte[] key = RandomNumberGenerator.GetBytes(32);
+            byte[] key = RandomNumberGenerator.GetBytes(KeyLength);
             string tempPath = GetKeyFilePath() + ".tmp";
             try
             {
-                byte[] protectedKey = ProtectedData.Protect(key, LocalDbKeyStore.DpapiEntropy, DataProtectionScope.CurrentUser);
+                byte[] protectedKey = ProtectedData.Protect(key, DpapiEntropy, DataProtectionScope.CurrentUser);
                 byte[] fileBytes = new byte[protectedKey.Length + 1];
                 // Byte 0 is the format version that ReadMasterKey requires to be 1. The DPAPI blob
                 // starts at byte 1.
-                fileBytes[0] = 1;
+                fileBytes[0] = FormatVersion;
                 Buffer.BlockCopy(protectedKey, 0, fileBytes, 1, protectedKey.Length);
                 File.WriteAllBytes(tempPath, fileBytes);
                 // Because overwrite is false, the move throws instead of replacing a file that
@@ -77,8 +71,7 @@ namespace App.Logging
                 CryptographicOperations.ZeroMemory(key);
                 try
                 {
-                    bool tempExists = File.Exists(tempPath);
-                    if (tempExists)
+                    if (File.Exists(tempPath))
                     {
                         File.Delete(tempPath);
                     }
@@ -89,7 +82,7 @@ namespace App.Logging
             }
             // This is reached only after a successful move. HideKeyFile ignores its own errors, so
             // a key file that cannot be marked hidden still works.
-            LocalDbKeyStore.HideKeyFile();
+            HideKeyFile();
         }
         /// <summary>
         /// Decrypts the key as a test and wipes it at once. Only the NeMozeDaSeDesifruje reason is
@@ -98,31 +91,24 @@ namespace App.Logging
         /// </summary>
         public static LocalDbKljucStanje GetKeyState()
         {
-            bool missing = !KeyExists();
-            LocalDbKljucStanje result;
-            if (missing)
+            if (!KeyExists())
             {
-                result = LocalDbKljucStanje.Nedostaje;
+                return LocalDbKljucStanje.Nedostaje;
             }
-            else
+            try
             {
-                try
-                {
-                    byte[] key = LocalDbKeyStore.ReadMasterKey();
-                    CryptographicOperations.ZeroMemory(key);
-                    result = LocalDbKljucStanje.Postoji;
-                }
-                catch (LocalDbKeyException ex)
-                {
-                    bool undecryptable = ex.Reason() == LocalDbKljucRazlog.NeMozeDaSeDesifruje;
-                    if (!undecryptable)
-                    {
-                        throw;
-                    }
-                    result = LocalDbKljucStanje.NeMozeDaSeDesifruje;
-                }
+                byte[] key = ReadMasterKey();
+                CryptographicOperations.ZeroMemory(key);
+                return LocalDbKljucStanje.Postoji;
             }
-        return result;
+            catch (LocalDbKeyException ex)
+            {
+                if (ex.Reason() != LocalDbKljucRazlog.NeMozeDaSeDesifruje)
+                {
+                    throw;
+                }
+                return LocalDbKljucStanje.NeMozeDaSeDesifruje;
+            }
         }
         /// <summary>
         /// Renames the key file to "&lt;key file&gt;.&lt;suffix&gt;.lost" and returns only the new
@@ -137,11 +123,11 @@ namespace App.Logging
         }
         public static byte[] DeriveLocalDbKey()
         {
-            return LocalDbKeyStore.DeriveKey(LocalDbKeyStore.LocalDbLabel);
+            return DeriveKey(LocalDbLabel);
         }
         public static byte[] DeriveSealKey()
         {
-            return LocalDbKeyStore.DeriveKey(LocalDbKeyStore.SealLabel);
+            return DeriveKey(SealLabel);
         }
         /// <summary>
         /// Uses HKDF with no salt, the master key as input keying material and the label as info.
@@ -152,16 +138,14 @@ namespace App.Logging
         private static byte[] DeriveKey(byte[] label)
         {
             byte[] prk = ReadMasterKey();
-            byte[] result;
             try
             {
-                result = HKDF.DeriveKey(HashAlgorithmName.SHA256, prk, 32, null, label);
+                return HKDF.DeriveKey(HashAlgorithmName.SHA256, prk, KeyLength, null, label);
             }
             finally
             {
                 CryptographicOperations.ZeroMemory(prk);
             }
-        return result;
         }
         /// <summary>
         /// Every failure after the existence check is reported as NeMozeDaSeDesifruje. This covers
@@ -171,23 +155,20 @@ namespace App.Logging
         /// </summary>
         private static byte[] ReadMasterKey()
         {
-            bool missing = !LocalDbKeyStore.KeyExists();
-            byte[] result;
-            if (missing)
+            if (!KeyExists())
             {
                 throw new LocalDbKeyException(LocalDbKljucRazlog.Nedostaje, null);
             }
-            byte[] array;
+            byte[] fileBytes;
             try
             {
-                array = File.ReadAllBytes(LocalDbKeyStore.GetKeyFilePath());
+                fileBytes = File.ReadAllBytes(GetKeyFilePath());
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 throw new LocalDbKeyException(LocalDbKljucRazlog.NeMozeDaSeDesifruje, ex);
             }
-            bool flag = array.Length < 2 || array[0] != 1;
-            if (flag)
+            if (fileBytes.Length < 2 || fileBytes[0] != FormatVersion)
             {
                 throw new LocalDbKeyException(LocalDbKljucRazlog.NeMozeDaSeDesifruje, null);
             }
@@ -196,29 +177,27 @@ namespace App.Logging
             {
                 // The range copies everything after the version byte. The entropy must be the same
                 // bytes used by CreateKey, or Unprotect throws.
-                key = ProtectedData.Unprotect(array[1..], LocalDbKeyStore.DpapiEntropy, DataProtectionScope.CurrentUser);
+                key = ProtectedData.Unprotect(fileBytes[1..], DpapiEntropy, DataProtectionScope.CurrentUser);
             }
             catch (CryptographicException inner)
             {
                 throw new LocalDbKeyException(LocalDbKljucRazlog.NeMozeDaSeDesifruje, inner);
             }
-            bool flag2 = key.Length != 32;
-            if (flag2)
+            if (key.Length != KeyLength)
             {
                 // A plaintext of the wrong length is wiped before throwing, so it does not stay in
                 // memory.
                 CryptographicOperations.ZeroMemory(key);
                 throw new LocalDbKeyException(LocalDbKljucRazlog.NeMozeDaSeDesifruje, null);
             }
-            result = key;
-        return result;
+            return key;
         }
         private static void HideKeyFile()
         {
             try
             {
-                FileAttributes attributes = File.GetAttributes(LocalDbKeyStore.GetKeyFilePath());
-                File.SetAttributes(LocalDbKeyStore.GetKeyFilePath(), attributes | FileAttributes.Hidden);
+                FileAttributes attributes = File.GetAttributes(GetKeyFilePath());
+                File.SetAttributes(GetKeyFilePath(), attributes | FileAttributes.Hidden);
             }
             catch
             {
