@@ -92,7 +92,7 @@ namespace App.Logging
             var document = new System.Windows.Documents.FixedDocument();
             // Set before the empty check, so even an empty document reports the landscape page
             // size.
-            document.DocumentPaginator.PageSize = new System.Windows.Size(1122.52, 793.7);
+            document.DocumentPaginator.PageSize = new System.Windows.Size(PageWidthDip, PageHeightDip);
 
             // Ako je lista prazna, vrati prazan dokument
             if (list.Count == 0)
@@ -107,8 +107,8 @@ namespace App.Logging
                 // Kreiranje FixedPage sa A4 dimenzijama
                 var page = new System.Windows.Documents.FixedPage
                 {
-                    Width  = 1122.52,
-                    Height = 793.7,
+                    Width  = PageWidthDip,
+                    Height = PageHeightDip,
                     Background = System.Windows.Media.Brushes.White
                 };
 
@@ -116,8 +116,8 @@ namespace App.Logging
                 var visual = new DigitalniZapisnik.App.Views.ZapisnikPage
                 {
                     DataContext = ctx,
-                    Width       = 1122.52,
-                    Height      = 793.7,
+                    Width       = PageWidthDip,
+                    Height      = PageHeightDip,
                 };
                 // Pins the view to the top-left corner so it covers the whole FixedPage.
                 visual.SetValue(System.Windows.Documents.FixedPage.LeftProperty, 0.0);
@@ -126,12 +126,12 @@ namespace App.Logging
                 page.Children.Add(visual);
 
                 // Merenje i pozicioniranje kontrole
-                visual.Measure(new System.Windows.Size(1122.52, 793.7));
-                visual.Arrange(new System.Windows.Rect(0, 0, 1122.52, 793.7));
+                visual.Measure(new System.Windows.Size(PageWidthDip, PageHeightDip));
+                visual.Arrange(new System.Windows.Rect(0, 0, PageWidthDip, PageHeightDip));
 
                 // Merenje i pozicioniranje FixedPage
-                page.Measure(new System.Windows.Size(1122.52, 793.7));
-                page.Arrange(new System.Windows.Rect(0, 0, 1122.52, 793.7));
+                page.Measure(new System.Windows.Size(PageWidthDip, PageHeightDip));
+                page.Arrange(new System.Windows.Rect(0, 0, PageWidthDip, PageHeightDip));
 
                 // Dodavanje stranice u dokument
                 var content = new System.Windows.Documents.PageContent();

@@ -4,6 +4,7 @@
  * page is rendered through the given dispatcher, so the WPF view is built on that dispatcher's
  * thread, then encoded to PNG and stretched over a new PDF page.
  */
+using App.Logging;
 using DigitalniZapisnik.App.Printing.Context;
 using DigitalniZapisnik.App.Views;
 using PdfSharp.Drawing;
@@ -29,16 +30,13 @@ namespace DigitalniZapisnik.App.Printing
             var list = (pages ?? Enumerable.Empty<ZapisnikPrintContext>()).ToList();
             var document = new PdfDocument();
 
-            // The landscape A4 size in device-independent units (297 by 210 mm at 96 per inch),
-            // used here as the PDF page size in points.
-            double width  = 1122.52;
-            double height = 793.7;
-
             try
             {
-                var pageSizePt = PdfSharp.Drawing.XUnit.FromPoint(width);
+                // The landscape A4 size in device-independent units (297 by 210 mm at 96 per inch),
+                // used here as the PDF page size in points.
+                var pageWidth = XUnit.FromPoint(FixedDocumentBuilder.PageWidthDip);
 
-                var xHeight = PdfSharp.Drawing.XUnit.FromPoint(height);
+                var pageHeight = XUnit.FromPoint(FixedDocumentBuilder.PageHeightDip);
 
                 foreach (var ctx in list)
                 {
@@ -48,8 +46,8 @@ namespace DigitalniZapisnik.App.Printing
                     var pdfPage = document.AddPage();
 
                     // FORSIRAJ LANDSCAPE
-                    pdfPage.Width  = pageSizePt;
-                    pdfPage.Height = xHeight;
+                    pdfPage.Width  = pageWidth;
+                    pdfPage.Height = pageHeight;
 
                     // The PNG round trip through a memory stream is how the WPF bitmap reaches
                     // PDFsharp; the stream stays open until the image has been drawn.
@@ -62,7 +60,7 @@ namespace DigitalniZapisnik.App.Printing
                     using var img = XImage.FromStream(ms);
                     using var gfx = XGraphics.FromPdfPage(pdfPage);
 
-                    gfx.DrawImage(img, 0, 0, pageSizePt.Point, xHeight.Point);
+                    gfx.DrawImage(img, 0, 0, pageWidth.Point, pageHeight.Point);
                 }
 
                 // The file is opened only after every page is drawn, so a failure while rendering
@@ -81,21 +79,21 @@ namespace DigitalniZapisnik.App.Printing
             var page = new ZapisnikPage
             {
                 DataContext = ctx,
-                Width  = 1122.52,
-                Height = 793.7
+                Width  = FixedDocumentBuilder.PageWidthDip,
+                Height = FixedDocumentBuilder.PageHeightDip
             };
 
             // The view belongs to no window, so layout is run by hand here; without it the view
             // would render with no size.
-            page.Measure(new System.Windows.Size(1122.52, 793.7));
-            page.Arrange(new System.Windows.Rect(0, 0, 1122.52, 793.7));
+            page.Measure(new System.Windows.Size(FixedDocumentBuilder.PageWidthDip, FixedDocumentBuilder.PageHeightDip));
+            page.Arrange(new System.Windows.Rect(0, 0, FixedDocumentBuilder.PageWidthDip, FixedDocumentBuilder.PageHeightDip));
             page.UpdateLayout();
 
             // Together with the 120 DPI below (120 / 96 = 1.25) one unit maps to 1.25 pixels, so
             // the view fills the bitmap: 1122.52 × 1.25 rounds to 1403 and 793.7 × 1.25 to 992
             // pixels.
-            int pxW = (int)Math.Round(1122.52 * 1.25);
-            int pxH = (int)Math.Round(793.7 * 1.25);
+            int pxW = (int)Math.Round(FixedDocumentBuilder.PageWidthDip * 1.25);
+            int pxH = (int)Math.Round(FixedDocumentBuilder.PageHeightDip * 1.25);
 
             var bmp = new RenderTargetBitmap(
                 pxW,

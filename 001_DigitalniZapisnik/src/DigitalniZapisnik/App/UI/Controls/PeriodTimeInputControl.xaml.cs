@@ -129,7 +129,7 @@ namespace DigitalniZapisnik.App.UI.Controls
 
         private void UpdatePeriodText()
         {
-            PeriodText.Text = Period == 5 ? "P" : Period.ToString();
+            PeriodText.Text = Period == MaxPeriod ? "P" : Period.ToString();
         }
 
         private void OnSecondsChanged(int newSeconds)
