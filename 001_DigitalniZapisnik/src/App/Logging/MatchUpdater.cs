@@ -32,7 +32,7 @@ public static class MatchUpdater
     /// <summary>
     /// Title used for every dialog here except the warning shown when the match already has events.
     /// </summary>
-    private const string CaptionPrefix = "OSVEŽAVANJE PODATAKA";
+    private const string Caption = "OSVEŽAVANJE PODATAKA";
 
     /// <summary>
     /// Appended to every rejection message, so the operator knows no local data was touched.
@@ -73,7 +73,7 @@ public static class MatchUpdater
             {
                 MessageDialog.Show(
                     "Lokalna utakmica nije pronađena.",
-                    CaptionPrefix,
+                    Caption,
                     MessageBoxButton.OK);
 
                 return false;
@@ -85,7 +85,7 @@ public static class MatchUpdater
             {
                 MessageDialog.Show(
                     "Utakmica je završena. Osvežavanje podataka nije dozvoljeno.",
-                    CaptionPrefix,
+                    Caption,
                     MessageBoxButton.OK);
 
                 return false;
@@ -98,7 +98,7 @@ public static class MatchUpdater
                 MessageDialog.Show(
                     "Utakmica je uvezena starijom verzijom programa i nema sačuvan kod utakmice.\n\n" +
                     "Osvežavanje podataka nije moguće.",
-                    CaptionPrefix,
+                    Caption,
                     MessageBoxButton.OK);
 
                 return false;
@@ -113,7 +113,7 @@ public static class MatchUpdater
             // Any exception while reading ends in false without asking the operator anything.
             MessageDialog.Show(
                 $"Nije moguće pročitati lokalnu utakmicu.\n\nDetalj: {ex.Message}",
-                CaptionPrefix,
+                Caption,
                 MessageBoxButton.OK);
 
             return false;
@@ -127,7 +127,7 @@ public static class MatchUpdater
 
         var refreshTitle = hasEvents
             ? "UPOZORENJE"
-            : CaptionPrefix;
+            : Caption;
 
         // Returns true only for an explicit Yes; any other dialog result gives false.
         return MessageDialog.Show(
@@ -236,7 +236,7 @@ public static class MatchUpdater
 
         MessageDialog.Show(
             tekst + NothingChangedNote,
-            CaptionPrefix,
+            Caption,
             MessageBoxButton.OK);
 
         return false;
@@ -375,7 +375,7 @@ public static class MatchUpdater
 
         // Read before any change and without tracking, so it remains the before state for
         // BuildServerChangeSet.
-        var current2Faces = await db.UtakmicaSluzbenaLica.AsNoTracking()
+        var beforeFaces = await db.UtakmicaSluzbenaLica.AsNoTracking()
             .Where(x => x.UtakmicaId == current.Id)
             .OrderBy(x => x.Id)
             .ToListAsync();
@@ -390,12 +390,12 @@ public static class MatchUpdater
 
         // Pool of unclaimed server entries; whatever remains after the loop is inserted as new
         // rows.
-        var currentFacesFresh = fresh.SluzbenaLica.ToList();
-        var currentFaceIdsFresh = new Dictionary<int, UtakmicaSluzbenoLiceDto>();
+        var unclaimedFreshFaces = fresh.SluzbenaLica.ToList();
+        var keptFaces = new Dictionary<int, UtakmicaSluzbenoLiceDto>();
 
         foreach (var liceId in aktivniIdoviLica)
         {
-            var old = current2Faces.FirstOrDefault(x => x.Id == liceId);
+            var old = beforeFaces.FirstOrDefault(x => x.Id == liceId);
 
             if (old == null)
                 return PreskociPosleGuarda("dogadjaj-bez-lica",
@@ -403,8 +403,8 @@ public static class MatchUpdater
 
             // Prefers the server entry with the same non-zero Id and the same identity, then any
             // entry with the same identity.
-            var match = currentFacesFresh.FirstOrDefault(x => x.Id != 0 && x.Id == old.Id && FacesMatch(x, old))
-                     ?? currentFacesFresh.FirstOrDefault(x => FacesMatch(x, old));
+            var match = unclaimedFreshFaces.FirstOrDefault(x => x.Id != 0 && x.Id == old.Id && FacesMatch(x, old))
+                     ?? unclaimedFreshFaces.FirstOrDefault(x => FacesMatch(x, old));
 
             if (match == null)
             {
@@ -413,7 +413,7 @@ public static class MatchUpdater
                 MessageDialog.Show(
                     $"Službeno lice {old.Ime} {old.Prezime} ({old.Funkcija}) ima događaj na utakmici, " +
                     "a nema ga u podacima sa servera.\n\nOsvežavanje nije urađeno." + NothingChangedNote,
-                    CaptionPrefix,
+                    Caption,
                     MessageBoxButton.OK);
 
                 return false;
@@ -421,14 +421,14 @@ public static class MatchUpdater
 
             // Removing the entry from the pool means two local rows can never claim the same
             // server entry, and a claimed entry is not inserted again.
-            currentFacesFresh.Remove(match);
-            currentFaceIdsFresh[old.Id] = match;
+            unclaimedFreshFaces.Remove(match);
+            keptFaces[old.Id] = match;
         }
 
         // Every rejection above returns before this point, so nothing has been written yet.
         // Disposing the transaction without commit rolls it back, which also covers exceptions
         // thrown below.
-        await using var at = await db.Database.BeginTransactionAsync();
+        await using var transaction = await db.Database.BeginTransactionAsync();
 
         // ExecuteUpdateAsync runs immediately inside the transaction, bypassing the change
         // tracker; club ids are not touched because they were checked equal above.
@@ -445,7 +445,7 @@ public static class MatchUpdater
                 .SetProperty(u => u.DomacinKlubNaziv, fresh.DomacinKlub.Naziv)
                 .SetProperty(u => u.GostKlubNaziv, fresh.GostKlub.Naziv));
 
-        var keptFaceIds = currentFaceIdsFresh.Keys.ToList();
+        var keptFaceIds = keptFaces.Keys.ToList();
 
         // Deletes every official of this match that has no event, including rows the server still
         // lists; those come back from the pool as inserts.
@@ -453,7 +453,7 @@ public static class MatchUpdater
             .Where(x => x.UtakmicaId == current.Id && !keptFaceIds.Contains(x.Id))
             .ExecuteDeleteAsync();
 
-        foreach (var (oldId, newFace) in currentFaceIdsFresh)
+        foreach (var (oldId, newFace) in keptFaces)
         {
             // Kept rows keep their Id so events still point at them. Their new values can differ
             // from the local row only where FacesMatch does not look: surrounding whitespace and
@@ -469,14 +469,14 @@ public static class MatchUpdater
         }
 
         // Holds ids already taken by kept rows and by rows inserted in this loop.
-        var staleFaceIdSet = new HashSet<int>(keptFaceIds);
+        var takenFaceIds = new HashSet<int>(keptFaceIds);
 
-        foreach (var n in currentFacesFresh)
+        foreach (var n in unclaimedFreshFaces)
         {
             // A server Id is reused only if it is non-zero and not yet in the set; otherwise 0 is
             // used. With kept id 7 and remaining server ids 7 and 9, the first gets 0 and the
             // second keeps 9.
-            var newId = n.Id != 0 && staleFaceIdSet.Add(n.Id) ? n.Id : 0;
+            var newId = n.Id != 0 && takenFaceIds.Add(n.Id) ? n.Id : 0;
 
             db.UtakmicaSluzbenaLica.Add(new UtakmicaSluzbenoLice
             {
@@ -516,7 +516,7 @@ public static class MatchUpdater
         // On a failed check, the rollback also undoes the bulk update and delete statements.
         if (!IntegrityGuard.VerifySnapshot(db, snapshot))
         {
-            await at.RollbackAsync();
+            await transaction.RollbackAsync();
 
             return PreskociPosleGuarda("guard", "Lokalni podaci se posle osvežavanja ne poklapaju sa potpisanim paketom.");
         }
@@ -530,14 +530,14 @@ public static class MatchUpdater
             .OrderBy(x => x.Id)
             .ToListAsync();
 
-        await at.CommitAsync();
+        await transaction.CommitAsync();
 
         // current was read without tracking before the updates, so it still holds the old match
         // values.
-        var changes = BuildServerChangeSet(current, refreshedMatch, current2Faces, refreshedFaces);
+        var changes = BuildServerChangeSet(current, refreshedMatch, beforeFaces, refreshedFaces);
 
         FileLogger.Write($"Osvežavanje utakmice {current.Id}: uspešno " +
-            $"(promena: {changes.Count}, zadržanih lica sa događajem: {currentFaceIdsFresh.Count}).");
+            $"(promena: {changes.Count}, zadržanih lica sa događajem: {keptFaces.Count}).");
 
         // With 20 changes, the dialog lists the first 15 and ends with "… još 5".
         var refreshedNote = changes.Count == 0
@@ -548,7 +548,7 @@ public static class MatchUpdater
 
         MessageDialog.Show(
             refreshedNote,
-            CaptionPrefix,
+            Caption,
             MessageBoxButton.OK);
 
         return true;
