@@ -15,6 +15,7 @@ using DigitalniZapisnik.App.Model;
 using DigitalniZapisnik.App.Services;
 using Microsoft.EntityFrameworkCore;
 using Shared.Contracts;
+using Shared.Izvoz;
 
 namespace App.Logging;
 
@@ -225,7 +226,7 @@ public sealed class SyncService
                 // Runs after the events, so the end-game upload follows this pass's events; if the
                 // event post threw, no upload is attempted.
                 if (needsEnd)
-                    await upload_zapisnik(db, cts.Token);
+                    await UploadZapisnikAsync(db, cts.Token);
 
                 // Stopped here whatever the recount finds.
                 StopLoop();
@@ -234,12 +235,12 @@ public sealed class SyncService
                 // pass; e.g. 3 sent while 1 was added gives "Preostalo 1…".
                 int remainingCount = await db.Dogadjaji.CountAsync(x => !x.IsSynced, cts.Token);
 
-                var utakmica2 = await db.Utakmice
+                var utakmicaPosle = await db.Utakmice
                     .Where(x => x.Id == _utakmicaId)
                     .Select(x => new { x.IsFinished, x.IsFinishedSynced })
                     .FirstOrDefaultAsync(cts.Token);
 
-                bool stillNeedsEnd = utakmica2?.IsFinished == true && utakmica2?.IsFinishedSynced == false;
+                bool stillNeedsEnd = utakmicaPosle?.IsFinished == true && utakmicaPosle?.IsFinishedSynced == false;
 
                 if (remainingCount == 0 && !stillNeedsEnd)
                 {
@@ -261,20 +262,17 @@ public sealed class SyncService
         catch (TaskCanceledException)
         {
             // Uses its own context for the count; -1 here means the count itself failed.
-            var t = await GetUnsyncedCountAsync();
-            OnSyncStatusChanged(new SyncProgress(SyncState.Offline, t, "NEMA INTERNETA"));
+            OnSyncStatusChanged(new SyncProgress(SyncState.Offline, await GetUnsyncedCountAsync(), "NEMA INTERNETA"));
             if (await AnyDataToSyncAsync()) StartLoop();
         }
         catch (HttpRequestException)
         {
-            var t = await GetUnsyncedCountAsync();
-            OnSyncStatusChanged(new SyncProgress(SyncState.Offline, t, "NEMA INTERNETA"));
+            OnSyncStatusChanged(new SyncProgress(SyncState.Offline, await GetUnsyncedCountAsync(), "NEMA INTERNETA"));
             if (await AnyDataToSyncAsync()) StartLoop();
         }
         catch (Exception ex)
         {
-            var t = await GetUnsyncedCountAsync();
-            OnSyncStatusChanged(new SyncProgress(SyncState.Error, t, ex.Message));
+            OnSyncStatusChanged(new SyncProgress(SyncState.Error, await GetUnsyncedCountAsync(), ex.Message));
             if (await AnyDataToSyncAsync()) StartLoop();
         }
         finally
@@ -290,7 +288,7 @@ public sealed class SyncService
     // ---------------------------------
     // UPOTREBERA SE KADA KORISNIK ZAVRŠI UTAKMICU I IMA INTERENT KONEKCIJU
     // ---------------------------------
-    private async Task upload_zapisnik(LocalDbContext db, CancellationToken cancellationToken)
+    private async Task UploadZapisnikAsync(LocalDbContext db, CancellationToken cancellationToken)
     {
         var utakmica = await db.Utakmice
             .Where(x => x.Id == _utakmicaId)
@@ -305,7 +303,7 @@ public sealed class SyncService
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "DigitalniZapisnik",
             "Zapisnici",
-            $"zapisnik-{_utakmicaId}.pdf");
+            DzxFajl.PdfNazivZa(_utakmicaId));
 
         // A missing file throws, so the pass ends in Error and, since the match still needs its
         // end, the retry loop keeps trying every 15 seconds until the PDF exists.

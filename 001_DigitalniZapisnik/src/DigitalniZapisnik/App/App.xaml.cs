@@ -72,14 +72,13 @@ public partial class App : Application
             SqliteBootstrap.InitializeSqlite();
 
             // 🔥 2. Provera zaštite lokalne baze
-            var test = await SqliteBootstrap.GetCipherVersionAsync();
+            var cipherVersion = await SqliteBootstrap.GetCipherVersionAsync();
             // A null cipher version means the protection component is missing, so startup stops
             // before the database is touched.
-            if (test == null)
+            if (cipherVersion == null)
             {
                 MessageBox.Show(
-        "Instalacija aplikacije nije ispravna: nedostaje komponenta za zaštitu lokalne baze.\n\n" +
-        "Lokalna baza neće biti otvorena.\nPonovo instalirajte aplikaciju.",
+        SqliteBootstrap.DatabaseIntegrityMessage,
         "Startup",
         MessageBoxButton.OK,
         MessageBoxImage.Error
