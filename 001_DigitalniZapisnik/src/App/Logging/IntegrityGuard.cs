@@ -220,7 +220,7 @@ namespace App.Logging
             bool matches = string.Equals(CanonicalJson.Serialize(SortOfficials(signedPayload)), CanonicalJson.Serialize(SortOfficials(localPayload)), StringComparison.Ordinal);
             if (matches)
             {
-                FileLogger.Write("Bezbednosna provera: snapshot ima stari redosled službenih lica (pre taska 26), podaci se poklapaju.");
+                FileLogger.Write("Bezbednosna provera: snapshot ima stari redosled službenih lica, podaci se poklapaju.");
             }
 
             return matches;

@@ -30,16 +30,16 @@ namespace DigitalniZapisnik.App.Data
             // When both parts are pending, the event line comes before the end-of-match line. If
             // neither is pending, the list stays empty and the message still carries its header
             // and closing text.
-            var sb = new List<string>();
+            var stavke = new List<string>();
 
             if (BrojDogadjaja > 0)
-                sb.Add($"• događaji: {BrojDogadjaja}");
+                stavke.Add($"• događaji: {BrojDogadjaja}");
 
             if (ZavrsetakNijePoslat)
-                sb.Add("• završetak utakmice (PDF zapisnik)");
+                stavke.Add("• završetak utakmice (PDF zapisnik)");
 
             return "Prethodna utakmica ima podatke koji nisu poslati na server:\n" +
-                   string.Join("\n", sb) +
+                   string.Join("\n", stavke) +
                    "\n\nUvoz nove utakmice nije dozvoljen dok se ti podaci ne pošalju.\n" +
                    "Proverite internet vezu i sačekajte da status sinhronizacije bude SYNC OK.";
         }

@@ -20,7 +20,7 @@ namespace DigitalniZapisnik.App.Localization
             if (loc == null || !loc.UseCyrillic)
                 return tekst ?? string.Empty;
 
-            // Koristimo tvoj helper
+            // Latinica u ćirilicu
             return LatinicaCirilica.UCirilicu(tekst);
         }
     }

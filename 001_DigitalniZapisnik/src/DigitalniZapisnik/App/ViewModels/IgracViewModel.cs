@@ -80,10 +80,10 @@ namespace DigitalniZapisnik.App.ViewModels
 
         public int PrekrsajPenal
         {
-            get => _PrekrsajPenal;
+            get => _prekrsajPenal;
             set
             {
-                if (SetProperty(ref _PrekrsajPenal, value))
+                if (SetProperty(ref _prekrsajPenal, value))
                 {
                     OnPropertyChanged(nameof(UkupnoIskljucenja));
                     OnPropertyChanged(nameof(IsVanIgre));
@@ -99,7 +99,7 @@ namespace DigitalniZapisnik.App.ViewModels
         bool _golman;
         int _golovi;
         int _iskljucenja;
-        int _PrekrsajPenal;
+        int _prekrsajPenal;
         bool _iskljucenjeSPZ;
         bool _iskljucenjeBPZ;
         bool _isDomaci;

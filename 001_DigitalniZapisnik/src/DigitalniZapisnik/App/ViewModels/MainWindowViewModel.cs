@@ -443,7 +443,7 @@ namespace DigitalniZapisnik.App.ViewModels
 
                 // The new event copies type, period and time, gets a new Guid, and is attributed
                 // to the opposite team's player.
-                var newD = new Dogadjaj
+                var noviDogadjaj = new Dogadjaj
                 {
                     Id = Guid.NewGuid(),
                     UtakmicaId = dog.UtakmicaId,
@@ -458,7 +458,7 @@ namespace DigitalniZapisnik.App.ViewModels
                     CreatedAt = DateTime.UtcNow
                 };
 
-                db.Dogadjaji.Add(newD);
+                db.Dogadjaji.Add(noviDogadjaj);
 
                 // One SaveChangesAsync stores both the cancellation and the new event, so EF Core
                 // commits them together.
@@ -487,7 +487,7 @@ namespace DigitalniZapisnik.App.ViewModels
         {
             try
             {
-                var dogDict = Dogadjaji
+                var aktivni = Dogadjaji
                     .Where(d => !d.IsCanceled)
                     .ToList();
 
@@ -512,7 +512,7 @@ namespace DigitalniZapisnik.App.ViewModels
                 // "IBPZ" are yes/no flags, so repeated events of those two types still give true.
                 var validniTipovi = new HashSet<string> { "G", "PP", "I", "ISPZ", "IBPZ" };
 
-                foreach (var d in dogDict.Where(x => validniTipovi.Contains(x.TipDogadjajaId)))
+                foreach (var d in aktivni.Where(x => validniTipovi.Contains(x.TipDogadjajaId)))
                 {
                     if (d.UtakmicaIgracId.HasValue && igracDict.TryGetValue(d.UtakmicaIgracId.Value, out var i))
                     {

@@ -17,11 +17,11 @@ namespace DigitalniZapisnik.App.ViewModels
         private bool[] _timeoutDomaci = new bool[2];
         private bool[] _timeoutGosti = new bool[2];
         private int _redniBroj;
-        private bool _IsFinished;
-        private bool _IsFinishedSynced;
+        private bool _isFinished;
+        private bool _isFinishedSynced;
 
-        public bool IsFinished { get => _IsFinished; set => SetProperty(ref _IsFinished, value); }
-        public bool IsFinishedSynced { get => _IsFinishedSynced; set => SetProperty(ref _IsFinishedSynced, value); }
+        public bool IsFinished { get => _isFinished; set => SetProperty(ref _isFinished, value); }
+        public bool IsFinishedSynced { get => _isFinishedSynced; set => SetProperty(ref _isFinishedSynced, value); }
 
         public int RedniBroj { get => _redniBroj; set => SetProperty(ref _redniBroj, value); }
         public string Sezona { get => _sezona; set => SetProperty(ref _sezona, value); }
