@@ -15,10 +15,6 @@ namespace Common
     [Obfuscation(Exclude = false, ApplyToMembers = true)]
     public sealed class IntegrityChecker
     {
-        public IntegrityChecker()
-        {
-        }
-
         /// <summary>
         /// Runs synchronously and always returns a completed task. On failure it shuts the
         /// application down rather than reporting back to the caller.
@@ -127,8 +123,8 @@ namespace Common
                 Sezona: (u.Sezona ?? "").Trim(),
                 Kategorija: (u.Kategorija ?? "").Trim(),
                 TipTakmicenja: (u.TipTakmicenja ?? "").Trim(),
-                RedniBroj: (u.RedniBroj),
-                Kolo: (u.Kolo),
+                RedniBroj: u.RedniBroj,
+                Kolo: u.Kolo,
                 Datum: u.Datum,
                 Mesto: (u.Mesto ?? "").Trim(),
                 Domacin: domacin,

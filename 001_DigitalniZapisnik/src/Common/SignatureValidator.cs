@@ -31,10 +31,7 @@ namespace Common
             }
 
             using var ec = ECDsa.Create();
-            string publicKeyPem;
-
-            publicKeyPem = PublicKeyResource.LoadPublicKeyPem();
-            ec.ImportFromPem(publicKeyPem);
+            ec.ImportFromPem(PublicKeyResource.LoadPublicKeyPem());
             return ec.VerifyData(Canonical, sig, HashAlgorithmName.SHA256);
         }
         public static bool VerifyText(string Canonical, string Signature)

@@ -123,9 +123,7 @@ namespace DigitalniZapisnik.App.Views
                 return;
             }
 
-            var vreme = PeriodTime.GetValues();
-            int period = vreme.Period;
-            int trenutnoVreme = vreme.Seconds;
+            var (period, trenutnoVreme) = PeriodTime.GetValues();
 
             // Team is 1 for the home side and 2 for the guest, and ActorId is the player's
             // match-roster id rather than the cap number. The event starts unsynced and
